@@ -64,7 +64,7 @@ namespace AEListSearchWebpart
         bool[] filterIsNumeric = new bool[30]; bool[] filterIsLookup = new bool[30]; bool[] filterIsNoCaml = new bool[30];
 
         RadioButtonList[] radio = new RadioButtonList[30];
-        DateTimeControl[] dtc = new DateTimeControl[30];
+        DateTimeControl[] dateControls = new DateTimeControl[30];
         CheckBox[] checkbox = new CheckBox[30];
         DropDownList[] DateRangeCombo = new DropDownList[30];
         string[] dtcPreset = new string[30];
@@ -77,7 +77,7 @@ namespace AEListSearchWebpart
         string csvSep = ""; string iconPath = ""; int focusTextbox = -1; string imagePath = ""; string tableWidth = ""; string pagerStyle = "";
         string pageUrlNoParams = ""; string qsFolderParam = ""; string qsFolder = ""; string breadcrumbStyle = ""; string backgroundStyle = "";
         bool userHasPermission = true; string imageSize = " height="; string cssStyle = ""; string googleApiKey = ""; string dmp = "";
-        string openList = ""; string activeHover = ""; string azSep = ""; string azClear = ""; string groupBy = ""; string rightToLeft = ""; 
+        string openList = ""; string activeHover = ""; string azSeparator = ""; string azClear = ""; string groupBy = ""; string rightToLeft = ""; 
         string rootFolder = ""; int currentLCID = 1033; string mySiteUrl = ""; string newFlag = "";
         string addNewItemCaption = "Add new item"; string addNewItemCaptionCustom = ""; string selViewName = ""; bool showGroupFieldNames = true;
         string listGuid = ""; string footer = "" ; string headerCss = ""; string className = "";
@@ -124,6 +124,7 @@ namespace AEListSearchWebpart
         string localTrue = "True"; string localFalse = "False"; string plumsail = "false";
         string overlap = "Year"; string myConnField = "";
         List<IFilterValues> filterProviders=new List<IFilterValues>(); string myFilterValue = "";
+        string debugLog = ""; string errorMessages = ""; string licenseMessage = "";
         public enum Styles
         {
             Default,
@@ -133,7 +134,8 @@ namespace AEListSearchWebpart
             Grid,
             Cards,
             Folders,
-            Modern
+            Modern,
+            Blue
         }
         #endregion
 
