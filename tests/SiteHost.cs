@@ -108,6 +108,15 @@ namespace AEListSearch.Tests
             return m.Success ? m.Groups[1].Value : null;
         }
 
+        // the names of the text boxes, in the page's order
+        public List<string> TextBoxes()
+        {
+            List<string> names = new List<string>();
+            foreach (Match m in Regex.Matches(Html, "<input[^>]*type=\"text\"[^>]*>"))
+                names.Add(Attr(m.Value, "name"));
+            return names;
+        }
+
         // the name of the first field whose name ends with the given text
         public string Field(string suffix)
         {

@@ -267,6 +267,7 @@ namespace AEListSearchWebpart
         {
             List<string> conds = new List<string>();
             currentFilter = "";
+            postFilterText.Clear();
             if (sFilter == null)
                 return conds;
             for (int j = 0; j < sFilter.Length; j++)
@@ -280,14 +281,14 @@ namespace AEListSearchWebpart
                     value = tbox[j].Text.Trim();
                     if (value == "" && !string.IsNullOrEmpty(filterDefault[j]))
                         value = filterDefault[j];
+                    if (filterIsNoCaml[j])
+                        postFilterText.Add(value);
                     if (value == "")
                     {
                         if (filterIsMandatory[j]) mandatoryMissing = true;
                         continue;
                     }
-                    if (filterIsNoCaml[j])
-                        postFilterText.Add(value);
-                    else
+                    if (!filterIsNoCaml[j])
                         cond = TextCondition(j, column, op, value);
                 }
                 else if (combo[j] != null || radio[j] != null)
@@ -639,7 +640,7 @@ namespace AEListSearchWebpart
 
         private string FolderLink(string name)
         {
-            return pageUrlNoParams + "?" + qsFolderParam + "=" + HttpUtility.UrlEncode((string.IsNullOrEmpty(qsFolder) ? "" : qsFolder + "/") + name) + pageParams;
+            return pageUrlNoParams + "?" + qsFolderParam + "=" + HttpUtility.UrlPathEncode((string.IsNullOrEmpty(qsFolder) ? "" : qsFolder + "/") + name) + pageParams;
         }
 
         // a value without SharePoint's id;# and ;# markup
@@ -726,10 +727,10 @@ namespace AEListSearchWebpart
                         continue;
                     }
                     string html = FormatValue(j, row);
-                    if (isDocumentLibrary && (columns[j] == "Name" || columns[j] == docLinkColumn))
-                        html = "<a href='" + (isFolder ? FolderLink(CleanValue(RowValue(row, columns[j]))) : myWeb.Url + "/" + row["AELSurl"] + "'" + target.Replace("'", "")) + "'>" + html + "</a>";
-                    else if (columns[j] == docLinkColumn && !string.IsNullOrEmpty(docLinkColumn))
-                        html = "<a href='" + myWeb.Url + "/" + row["AELSurl"] + "'" + target + ">" + html + "</a>";
+                    if (isFolder && columns[j] == "Name")
+                        html = "<a href='" + FolderLink(CleanValue(RowValue(row, columns[j]))) + "'>" + html + "</a>";
+                    else if ((isDocumentLibrary && columns[j] == "Name") || columns[j] == docLinkColumn)
+                        html = "<a href='" + HttpUtility.UrlPathEncode(myWeb.Url + "/" + row["AELSurl"]) + "'" + target + ">" + html + "</a>";
                     else if (columns[j] == detailViewColumn && id != "")
                     {
                         string page = detailView;

@@ -1,9 +1,11 @@
 // Stand-in for the SharePoint page (WebPartPage): base class of the example site's pages (web.config pageBaseType).
 // Adds the stand-in WebPartManager, renders each web part inside SharePoint-like chrome (a control adapter, because
 // Mono's WebPart cannot render its own begin tag: WebPart.Direction throws), and in edit mode (?DisplayMode=Design)
-// shows each part's editor parts under it, as SharePoint's tool pane does.
+// shows each part's editor parts under it, as SharePoint's tool pane does. It activates the page's web part connections
+// (SPWebPartConnection controls) at LoadComplete and keeps the parts' personalized properties (PersonalizationStore).
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls.Adapters;
@@ -22,6 +24,40 @@ namespace StandIn
             // the stand-in manager (in Microsoft.SharePoint) registers itself in Page.Items when initialized
             Type manager = Type.GetType("System.Web.UI.WebControls.WebParts.WebPartManager, Microsoft.SharePoint");
             if (manager != null) Controls.AddAt(0, (Control)Activator.CreateInstance(manager));
+            // the markup's properties are set when the page builds its controls, before PreInit: the saved ones go over them
+            foreach (WebPart part in Descendants<WebPart>(this)) PersonalizationStore.Apply(part);
+        }
+
+        readonly Dictionary<WebPart, Dictionary<string, string>> initial = new Dictionary<WebPart, Dictionary<string, string>>();
+
+        protected override void OnInitComplete(EventArgs e)
+        {
+            base.OnInitComplete(e);
+            foreach (WebPart part in Descendants<WebPart>(this)) initial[part] = PersonalizationStore.Snapshot(part);
+        }
+
+        // as WebPartManager: connections are activated after the postback events, before PreRender
+        protected override void OnLoadComplete(EventArgs e)
+        {
+            foreach (SPWebPartConnection connection in Descendants<SPWebPartConnection>(this)) connection.Activate();
+            base.OnLoadComplete(e);
+        }
+
+        // saves what the request changed in the parts' personalizable properties
+        protected override void OnSaveStateComplete(EventArgs e)
+        {
+            base.OnSaveStateComplete(e);
+            foreach (var part in initial) PersonalizationStore.Save(part.Key, part.Value);
+        }
+
+        /// <summary>The controls of type T in the page's tree, without looking inside web parts.</summary>
+        static IEnumerable<T> Descendants<T>(Control root) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T) yield return (T)c;
+                if (!(c is WebPart)) foreach (T d in Descendants<T>(c)) yield return d;
+            }
         }
 
         public static bool EditMode { get { return HttpContext.Current.Request.QueryString["DisplayMode"] == "Design"; } }

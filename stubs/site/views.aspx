@@ -1,5 +1,5 @@
 <%@ Page Language="C#" %>
-<%-- Stand-in for a SharePoint page with the web part showing list views as tabs (example site) --%>
+<%-- Stand-in for a SharePoint page with the web part choosing a list view in a dropdown (example site) --%>
 <%@ Register Assembly="AEListSearchWebpart" Namespace="AEListSearchWebpart" TagPrefix="ae" %>
 <!DOCTYPE html>
 <html><head runat="server"><title>Views</title></head>

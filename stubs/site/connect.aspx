@@ -1,0 +1,15 @@
+<%@ Page Language="C#" %>
+<%-- Stand-in for a SharePoint page with connected web parts (example site): a provider of filter values (the row selected by
+     its select link) connected to a consumer through the transformer, and a Query String (URL) Filter connected to a field consumer --%>
+<%@ Register Assembly="AEListSearchWebpart" Namespace="AEListSearchWebpart" TagPrefix="ae" %>
+<%@ Register Assembly="Host" Namespace="StandIn" TagPrefix="WebPartPages" %>
+<!DOCTYPE html>
+<html><head runat="server"><title>Connections</title></head>
+<body><form id="aspnetForm" runat="server">
+<ae:AEListSearch runat="server" ID="g_provider" Title="Departments" ListName="Employees" Template="Title;Department" Options="xmitcolumn=Department" />
+<ae:AEListSearch runat="server" ID="g_consumer" Title="Employees of the department" ListName="Employees" Template="Title;Department" SearchFilter="Department" />
+<WebPartPages:QueryStringFilterWebPart runat="server" ID="g_status" Title="Status filter" QueryStringParameterName="status" FilterName="Status" />
+<ae:AEListSearch runat="server" ID="g_field" Title="Employees by status" ListName="Employees" Template="Title;Status" />
+<WebPartPages:SPWebPartConnection runat="server" ID="c_department" ProviderID="g_provider" ConsumerID="g_consumer" MappedConsumerParameterName="Filter Value {1}" />
+<WebPartPages:SPWebPartConnection runat="server" ID="c_status" ProviderID="g_status" ConsumerID="g_field" />
+</form></body></html>

@@ -1,0 +1,8 @@
+<%@ Page Language="C#" %>
+<%-- Stand-in for a SharePoint page with the web part showing list views as tabs (example site) --%>
+<%@ Register Assembly="AEListSearchWebpart" Namespace="AEListSearchWebpart" TagPrefix="ae" %>
+<!DOCTYPE html>
+<html><head runat="server"><title>Views</title></head>
+<body><form id="aspnetForm" runat="server">
+<ae:AEListSearch runat="server" ID="g_tabs" ListName="Employees" ViewName="All Items;Active Staff|tabs" Template="Title;Department;Active" />
+</form></body></html>

@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace AEListSearch.Tests
+{
+    [Collection("site")]
+    public class SearchTests
+    {
+        readonly SiteHost host;
+        public SearchTests(ExampleSite site) { host = site.Host; }
+
+        static Dictionary<string, string> Set(string name, string value)
+        {
+            return new Dictionary<string, string> { { name, value } };
+        }
+
+        [Fact]
+        public void SearchShowsRowsContainingTheTextOfAllBoxes()
+        {
+            Page page = host.Get("/default.aspx");
+            List<string> boxes = page.TextBoxes();
+            Page found = page.Post(new Dictionary<string, string> { { boxes[0], "b" }, { boxes[1], "eng" } }, "g_main$FilterButton");
+            Assert.Equal(new[] { "Bob Baker" }, Names(found));
+            Assert.Contains("1 of 1 items", found.Html);
+            Page all = found.Post(new Dictionary<string, string> { { boxes[0], "" }, { boxes[1], "" } }, "g_main$FilterButton");
+            Assert.Contains("5 of 12 items", all.Html);
+        }
+
+        [Theory]
+        [InlineData("Age>=", "45", "Charles Carter;George Grant;Kevin King")]
+        [InlineData("Age<", "25", "Hannah Hughes;Julia Jensen")]
+        [InlineData("Age<>", "34", "11")]
+        [InlineData("Title==", "Ian Irving", "Ian Irving")]
+        [InlineData("Title*", "B", "Betty Brooks;Bob Baker")]
+        [InlineData("Department/lookup", "Support", "Betty Brooks;George Grant")]
+        [InlineData("Salary>/number", "60000", "Bob Baker;Charles Carter;Ian Irving")]
+        public void OperatorFiltersCompareByTheColumnsType(string filter, string text, string expected)
+        {
+            Page page = host.Get("/default.aspx?pagesize=0&searchbox=" + System.Uri.EscapeDataString(filter));
+            Page found = page.Post(Set(page.TextBoxes()[0], text), "g_main$FilterButton");
+            List<string> names = Names(found);
+            if (expected.Contains(";") || !char.IsDigit(expected[0])) Assert.Equal(expected.Split(';'), names.ToArray());
+            else Assert.Equal(int.Parse(expected), names.Count);
+        }
+
+        [Fact]
+        public void OrFilterJoinsTheBoxesWithOr()
+        {
+            Page page = host.Get("/default.aspx?pagesize=0&options=orfilter=1");
+            List<string> boxes = page.TextBoxes();
+            Page found = page.Post(new Dictionary<string, string> { { boxes[0], "Ian" }, { boxes[1], "Marketing" } }, "g_main$FilterButton");
+            Assert.Equal(new[] { "Diana Dorsey", "Hannah Hughes", "Ian Irving" }, Names(found).ToArray());
+        }
+
+        [Fact]
+        public void MandatoryFilterShowsNoRowsUntilFilled()
+        {
+            Page page = host.Get("/default.aspx?pagesize=0&searchbox=Title/mandatory");
+            Assert.Empty(page.Rows());
+            Assert.Single(page.Post(Set(page.TextBoxes()[0], "king"), "g_main$FilterButton").Rows());
+        }
+
+        [Fact]
+        public void NoCamlFilterFiltersAfterTheQuery()
+        {
+            Page page = host.Get("/default.aspx?pagesize=0&searchbox=Manager/nocaml");
+            Assert.Equal(4, page.Post(Set(page.TextBoxes()[0], "ann"), "g_main$FilterButton").Rows().Count);
+        }
+
+        [Fact]
+        public void ResetButtonScriptIsServed()
+        {
+            Page page = host.Get("/default.aspx?options=resetbutton=Reset");
+            Assert.Contains("onclick='resetAELSfilter(\"g_main\")'", page.Html);
+            string scripts = "";
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(page.Html, "src=\"(/WebResource.axd[^\"]*)\""))
+                scripts += host.Get(System.Web.HttpUtility.HtmlDecode(m.Groups[1].Value)).Html;
+            Assert.Contains("function resetAELSfilter(id)", scripts);
+        }
+
+        internal static List<string> Names(Page page)
+        {
+            List<string> names = new List<string>();
+            foreach (string row in page.Rows()) names.Add(row.Split('|')[0]);
+            return names;
+        }
+    }
+}
