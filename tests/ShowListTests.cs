@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AEListSearch.Tests
@@ -20,6 +23,62 @@ namespace AEListSearch.Tests
             Assert.Contains("<a href='http://alice.example.com'>", page.Html);
             Assert.Contains("<a href='mailto:alice.archer@example.com'>", page.Html);
             Assert.Contains("5 of 12 items (1 - 5)", page.Html);
+        }
+    
+        [Fact]
+        public void LibraryFoldersLinkIntoTheFolderWithABreadcrumb()
+        {
+            Page root = host.Get("/docs.aspx");
+            Assert.Equal(new[] { "Handbook.pdf", "Policy.docx", "Reports" }, SearchTests.Names(root).ToArray());
+            Assert.Contains("<a href='http://127.0.0.1:", root.Html);
+            Assert.Contains("/Shared%20Documents/Handbook.pdf'>Handbook.pdf</a>", root.Html);
+            Page reports = host.Get(Regex.Match(root.Html, "<a href='(/docs.aspx\\?AELSfolderg_docs=Reports)'>").Groups[1].Value);
+            Assert.Equal(new[] { "Archive", "Q1 Report.docx", "Q2 Report.xlsx" }, SearchTests.Names(reports).ToArray());
+            Assert.Contains("<a href='/docs.aspx'>Root</a>&nbsp;&raquo;&nbsp;Reports</p>", reports.Html);
+            Assert.Equal(new[] { "2023 Report.pdf" }, SearchTests.Names(host.Get("/docs.aspx?AELSfolderg_docs=Reports/Archive")).ToArray());
+        }
+
+        [Fact]
+        public void CardsLayoutWritesACardAnItem()
+        {
+            Page page = host.Get("/default.aspx?style=Cards&pagesize=0");
+            Assert.Equal(12, Regex.Matches(page.Html, "<div class=AELScard>").Count);
+            Assert.Contains("<div class=AELScardcaption>Department</div><div class=AELScardfield>Sales</div>", page.Html);
+            Assert.DoesNotContain("class=\"AELStable", page.Html);
+        }
+
+        [Fact]
+        public void ShowAllFalseShowsNoRowsBeforeASearch()
+        {
+            Page page = host.Get("/default.aspx?showall=0");
+            Assert.DoesNotContain("AELStable", page.Html);
+            Assert.Equal(3, page.Post(new Dictionary<string, string> { { page.TextBoxes()[1], "Sales" } }, "g_main$FilterButton").Rows().Count);
+        }
+
+        [Fact]
+        public void CamlOptionWithPageFieldValueAndRowLimitNarrowTheQuery()
+        {
+            string caml = "<Eq><FieldRef Name='Department'/><Value Type='Lookup'>[PageFieldValue:PageDepartment]</Value></Eq>";
+            Assert.Equal(new[] { "Alice Archer", "Edward Ellis", "Kevin King" }, SearchTests.Names(host.Get("/default.aspx?options=caml=" + Uri.EscapeDataString(caml))).ToArray());
+            Assert.Equal(2, host.Get("/default.aspx?options=rowlimit=2").Rows().Count);
+        }
+
+        [Fact]
+        public void DetailColumnLinksToTheItemsDisplayForm()
+        {
+            Assert.Contains("<a href='/Lists/Employees/DispForm.aspx?ID=1'>Alice Archer</a>", host.Get("/default.aspx?detailview=Title").Html);
+        }
+
+        [Fact]
+        public void TraceShowsTheDebugLogAndLogWritesItsFile()
+        {
+            string log = Path.Combine(SiteHost.Root, "stubs", "site", "\\_layouts\\aelog.txt");
+            File.Delete(log);
+            Page page = host.Get("/default.aspx?options=trace=1|log=1");
+            Assert.Contains("<li><b>GETDATA</b>", page.Html);
+            Assert.Contains("<li>CAML=", page.Html);
+            Assert.Contains("GetData Employees: 12 items", File.ReadAllText(log));
+            File.Delete(log);
         }
     }
 }

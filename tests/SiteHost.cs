@@ -150,10 +150,10 @@ namespace AEListSearch.Tests
         }
 
         // the texts of the grid's data rows, one string a row with cells joined by |
-        public List<string> Rows()
+        public List<string> Rows(string part = "")
         {
             List<string> rows = new List<string>();
-            Match table = Regex.Match(Html, "<table[^>]*class=\"AELStable.*?</table>", RegexOptions.Singleline);
+            Match table = Regex.Match(Html, "<table[^>]*class=\"AELStable[^>]*id=\"" + part + ".*?</table>", RegexOptions.Singleline);
             foreach (Match tr in Regex.Matches(table.Value, "<tr[^>]*>(.*?)</tr>", RegexOptions.Singleline))
             {
                 if (tr.Value.Contains("<th") || tr.Value.Contains("ms-gb") || tr.Value.Contains("AELSpager") || tr.Value.Contains("AELStotalrow") || tr.Value.Contains("AELSsubtotalrow")) continue;

@@ -575,7 +575,11 @@ namespace AEListSearchWebpart
         private void BindGrid(SPView view)
         {
             if (cardLayout) BuildCards();
-            if (grid == null) return;
+            if (grid == null)
+            {
+                gvOK = false;   // suppressed grid (ShowAll false before a search): RenderContents writes no grid figures
+                return;
+            }
             grid.Columns.Clear();
             grid.CssClass = "AELStable AELS" + wpInstance + " AELS" + gridCSS + (string.IsNullOrEmpty(className) ? "" : " " + className);
             if (!string.IsNullOrEmpty(xmitColumn))

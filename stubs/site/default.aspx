@@ -7,5 +7,5 @@
 <ae:AEListSearch runat="server" ID="g_main" Title="Employees" ListName="Employees"
   Template="Title|Name;Department;Status;Skills;Manager;>Salary=C0;Hire Date=d;Active;Website;Email"
   SearchFilter="Title;Department" HeaderText="{AZ} {filter}" AZColumn="Title" PageSize="5"
-  ExportEnabled="true" PrintButton="true" Options="footer={nbritems} of {totalitems} items ({pagerange})" />
+  ExportEnabled="true" PrintButton="true" ApplySecurity="true" EditButton="true" Options="footer={nbritems} of {totalitems} items ({pagerange})" />
 </form></body></html>

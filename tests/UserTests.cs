@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace AEListSearch.Tests
+{
+    [Collection("site")]
+    public class UserTests
+    {
+        readonly SiteHost host;
+        public UserTests(ExampleSite site) { host = site.Host; }
+
+        [Fact]
+        public void ConnectedConsumersShowTheProvidersValue()
+        {
+            Page page = host.Get("/connect.aspx");
+            Assert.Equal(12, page.Rows("g_consumer").Count);
+            Page selected = page.Post(null, null, "g_provider", "AELSSelect_Engineering");
+            Assert.Equal(new[] { "Bob Baker|Engineering", "Charles Carter|Engineering", "Fiona Fisher|Engineering", "Ian Irving|Engineering" }, selected.Rows("g_consumer").ToArray());
+            Assert.Contains("__doPostBack('g_provider','AELSSelect_Sales')", selected.Html);
+            Assert.Equal(new[] { "Hannah Hughes|Intern", "Julia Jensen|Intern" }, host.Get("/connect.aspx?status=Intern").Rows("g_field").ToArray());
+        }
+
+        [Fact]
+        public void EditModeShowsTheEditorPartAndHidesTheSearchButton()
+        {
+            Page page = host.Get("/default.aspx?DisplayMode=Design");
+            Assert.Contains("ms-ToolPaneOuter", page.Html);
+            Assert.Contains("ALTEVEL List Search Web Part", page.Html);
+            Assert.Contains("Version 2.3.38", page.Html);
+            Assert.DoesNotContain("g_main$FilterButton", page.Html);
+            Assert.Contains("g_main$FilterButton", host.Get("/default.aspx").Html);
+        }
+
+        [Fact]
+        public void TemplateEditorSavesTheNewTemplate()
+        {
+            string target = "ctl00$m$g_9e53b597_b17e_4e20_bcef_ac36959260ac$g_9e53b597_b17e_4e20_bcef_ac36959260acTemplate";
+            Page page = host.Get("/default.aspx");
+            Assert.Contains("Edit Template..</a>", page.Html);
+            try
+            {
+                page.Post(null, null, target, "AELSg_main" + "Title|Name;Department");
+                Assert.Equal("Alice Archer|Sales", host.Get("/default.aspx").Rows()[0]);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "personalization.xml"));
+            }
+        }
+
+        [Fact]
+        public void AuthorLinksPrintAndMailForTheAuthor()
+        {
+            Page page = host.Get("/default.aspx?addnewitem=1&options=openlist=Open list|mail=Email|mailsubject=Team|mailgroup=Mail Senders");
+            Assert.Contains("href='/Lists/Employees/NewForm.aspx?Source=http%3a%2f%2f127.0.0.1%3a", page.Html);
+            Assert.Contains("Add new item</a>", page.Html);
+            Assert.Contains("url:'/Lists/Employees/AllItems.aspx'", page.Html);
+            Assert.Contains("href='javascript:printListSearch", page.Html);
+            Assert.Matches("function printListSearch\\d+\\(wpid\\)", page.Html);
+            Assert.Contains("<a href='mailto:alice.archer@example.com;betty.brooks@example.com;bob.baker@example.com;", page.Html);
+            Assert.Contains(";kevin.king@example.com?subject=Team'", page.Html);
+        }
+
+        [Fact]
+        public void ReaderGetsNoAuthorLinksAndNonMemberNoMailLink()
+        {
+            string url = "/default.aspx?addnewitem=1&options=mail=Email|mailgroup=Mail Senders";
+            using (SiteHost reader = new SiteHost(null, "4"))
+            {
+                Page page = reader.Get(url);
+                Assert.Equal(5, page.Rows().Count);
+                Assert.DoesNotContain("Add new item", page.Html);
+                Assert.DoesNotContain("mailto:alice.archer@example.com;", page.Html);
+                Assert.DoesNotContain("Edit Template", page.Html);
+            }
+        }
+
+        [Fact]
+        public void ApplySecurityShowsNothingWithoutReadPermission()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "aels-noread.xml");
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "site.xml"))
+                .Replace("<permission user=\"4\" permissions=\"ViewListItems\"/>", "<permission user=\"4\" permissions=\"Open\"/>"));
+            using (SiteHost reader = new SiteHost(data, "4"))
+            {
+                Page page = reader.Get("/default.aspx");
+                Assert.DoesNotContain("AELStable", page.Html);
+                Assert.DoesNotContain("Alice Archer", page.Html);
+            }
+        }
+    }
+}
