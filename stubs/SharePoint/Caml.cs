@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using Item = System.Collections.Generic.Dictionary<string, object>;
@@ -24,19 +23,9 @@ namespace Microsoft.SharePoint
             catch (XmlException e) { throw Bad(e.Message); }
             if (root.Element("Query") != null) root = root.Element("Query");
 
-            // folder scope: only items directly in the folder, or (Recursive) all files / (RecursiveAll) all items under it
+            // folder scope: only items directly in the folder (the root folder when none is given)
             string dir = q.Folder != null ? q.Folder.ServerRelativeUrl : l.Root;
-            Match m = Regex.Match(q.ViewAttributes ?? "", "Scope\\s*=\\s*[\"'](\\w+)[\"']", RegexOptions.IgnoreCase);
-            string scope = m.Success ? m.Groups[1].Value.ToLowerInvariant() : "";
-            Func<Item, bool> inScope = v =>
-            {
-                string d = (string)v["FileDirRef"];
-                bool folder = (int)v["FSObjType"] == 1;
-                bool under = d.Equals(dir, StringComparison.OrdinalIgnoreCase) || d.StartsWith(dir + "/", StringComparison.OrdinalIgnoreCase);
-                if (scope == "recursiveall") return under;
-                if (scope == "recursive") return under && !folder;
-                return d.Equals(dir, StringComparison.OrdinalIgnoreCase) && !(scope == "filesonly" && folder);
-            };
+            Func<Item, bool> inScope = v => ((string)v["FileDirRef"]).Equals(dir, StringComparison.OrdinalIgnoreCase);
 
             Func<Item, bool> where = v => true;
             XElement w = root.Element("Where");

@@ -41,7 +41,6 @@ namespace Microsoft.SharePoint
         public SPViewCollection Views { get { return new SPViewCollection(L); } }
         public SPView DefaultView { get { return L.Views.FirstOrDefault(v => v.DefaultView) ?? L.Views.FirstOrDefault(); } }
         public SPBaseType BaseType { get { return L.IsLibrary ? SPBaseType.DocumentLibrary : SPBaseType.GenericList; } }
-        public SPListTemplateType BaseTemplate { get { return L.Template; } }
         public int ItemCount { get { return L.Items.Count; } }
         public SPFolder RootFolder { get { return new SPFolder(ParentWeb, L.Root, true); } }
 
@@ -100,13 +99,6 @@ namespace Microsoft.SharePoint
         }
 
         public bool ContainsField(string strName) { return l.Field(strName) != null; }
-
-        public SPField GetFieldByInternalName(string strName)
-        {
-            SPField f = l.Fields.FirstOrDefault(x => x.InternalName == strName);
-            if (f == null) throw new ArgumentException("Value does not fall within the expected range. (internal name '" + strName + "')");
-            return f;
-        }
     }
 
     public sealed class SPView
@@ -152,12 +144,10 @@ namespace Microsoft.SharePoint
     public sealed class SPQuery
     {
         public SPQuery() { Query = ""; }
-        public SPQuery(SPView view) { Query = view.Query; RowLimit = view.RowLimit; }
 
         public string Query { get; set; }
         public uint RowLimit { get; set; }
         public SPFolder Folder { get; set; }
-        public string ViewAttributes { get; set; }
     }
 
     public sealed class SPListItemCollection : IEnumerable
