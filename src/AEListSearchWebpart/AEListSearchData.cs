@@ -71,24 +71,22 @@ namespace AEListSearchWebpart
                 if (!string.IsNullOrEmpty(customNewItemLink)) newItemURL = customNewItemLink;
                 newFolderURL = myWeb.Url + layouts + "listform.aspx?ListId={" + listGuid + "}&PageType=8&RootFolder=" + HttpUtility.UrlEncode(folderUrl) + "&" + source;
 
-                // the view: dropdown, tab, refresh query string, else the first name
+                // the view: tab posted back, refresh query string, defaultview option or the first name, dropdown
                 string postArg = HttpContext.Current.Request["__EVENTARGUMENT"];
                 if (Page.IsPostBack && postArg != null && postArg.StartsWith("AELSTab_"))
                     selViewName = postArg.Substring(8);
+                else if (!Page.IsPostBack && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["tabview"]))
+                    selViewName = HttpContext.Current.Request.QueryString["tabview"];
+                else if (!Page.IsPostBack && Vnames != null)
+                    selViewName = string.IsNullOrEmpty(defaultViewName) ? Vnames[0] : defaultViewName;
                 else if (hasViewCombo && !viewChanged)
                     selViewName = ViewCombo.SelectedValue;
                 else if (!viewChanged && ViewState["AELSview"] != null)
                     selViewName = (string)ViewState["AELSview"];
-                if (!Page.IsPostBack && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["tabview"]))
-                    selViewName = HttpContext.Current.Request.QueryString["tabview"];
-                else if (!Page.IsPostBack && Vnames != null && (hasViewCombo || hasViewTabs))
-                    selViewName = string.IsNullOrEmpty(defaultViewName) ? Vnames[0] : defaultViewName;
                 if (hasViewCombo && ViewCombo.Items.FindByValue(selViewName) != null)
                     ViewCombo.SelectedValue = selViewName;
                 ViewState["AELSview"] = selViewName;
                 string viewName = selViewName;
-                if (string.IsNullOrEmpty(viewName) && Vnames != null && !hasViewCombo && !hasViewTabs)
-                    viewName = Vnames[0];
                 SPView view = string.IsNullOrEmpty(viewName) ? myList.DefaultView : myList.Views[viewName];
                 if (trace) debugLog += "<li>View=" + view.Title;
 
@@ -180,11 +178,7 @@ namespace AEListSearchWebpart
                     ExportCsv();
                     return;
                 }
-                BindGrid(view);
-            }
-            catch (System.Threading.ThreadAbortException)
-            {
-                throw;
+                BindGrid();
             }
             catch (Exception ex)
             {
@@ -319,7 +313,7 @@ namespace AEListSearchWebpart
                     if (dateControls[j].IsDateEmpty || (dateFilterCheck && (string)ViewState[dateControls[j].ID] == "empty")) continue;
                     DateTime date = dateControls[j].SelectedDate;
                     value = filterIsDateTime[j] ? date.ToString() : date.ToShortDateString();
-                    cond = CamlCondition(CamlOperator(op, "Eq"), column, "DateTime", date.ToString("yyyy-MM-ddTHH:mm:ssZ"), filterIsDateTime[j]);
+                    cond = CamlCondition(CamlOperator(op, "Eq"), column, "DateTime", CamlDate(date), filterIsDateTime[j]);
                 }
                 else if (DateRangeCombo[j] != null)
                 {
@@ -327,8 +321,8 @@ namespace AEListSearchWebpart
                     value = DateRangeCombo[j].SelectedValue;
                     if (!value.Contains("»")) continue;
                     string[] range = value.Split('»');
-                    cond = "<And>" + CamlCondition("Geq", column, "DateTime", DateTime.Parse(range[0]).ToString("yyyy-MM-ddTHH:mm:ssZ")) +
-                           CamlCondition("Lt", column, "DateTime", DateTime.Parse(range[1]).ToString("yyyy-MM-ddTHH:mm:ssZ")) + "</And>";
+                    cond = "<And>" + CamlCondition("Geq", column, "DateTime", CamlDate(DateTime.Parse(range[0]))) +
+                           CamlCondition("Lt", column, "DateTime", CamlDate(DateTime.Parse(range[1]))) + "</And>";
                     value = DateRangeCombo[j].SelectedItem.Text;
                 }
                 else if (column.StartsWith("$") && column.Contains("="))
@@ -360,7 +354,7 @@ namespace AEListSearchWebpart
             if (numeric)
                 value = Convert.ToDouble(value, CultureInfo.CurrentCulture).ToString(CultureInfo.InvariantCulture);
             if (field.Type == SPFieldType.DateTime)
-                value = Convert.ToDateTime(value).ToString("yyyy-MM-ddTHH:mm:ssZ");
+                value = CamlDate(Convert.ToDateTime(value));
             return CamlCondition(CamlOperator(op, numeric || field.Type == SPFieldType.DateTime ? "Eq" : "Contains"), column, type, BooleanValue(field, value));
         }
 
@@ -499,6 +493,11 @@ namespace AEListSearchWebpart
                    (includeTime ? " IncludeTimeValue='TRUE'" : "") + ">" + System.Security.SecurityElement.Escape(value) + "</Value></" + op + ">";
         }
 
+        private static string CamlDate(DateTime date)
+        {
+            return date.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        }
+
         // nests the conditions two by two, as CAML's And and Or take two
         private static string CamlJoin(string op, List<string> conds)
         {
@@ -572,7 +571,7 @@ namespace AEListSearchWebpart
         }
 
         // grid columns from the template, grouping, and the binding
-        private void BindGrid(SPView view)
+        private void BindGrid()
         {
             if (cardLayout) BuildCards();
             if (grid == null)
