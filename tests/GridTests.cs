@@ -79,6 +79,7 @@ namespace AEListSearch.Tests
         public void ExportDownloadsTheSearchedRowsAsCsv()
         {
             Page page = host.Get("/default.aspx");
+            Assert.DoesNotContain("<html>", page.Post(null, null, "g_main$g_mainExportButton").Html);
             Page found = page.Post(new Dictionary<string, string> { { page.TextBoxes()[1], "Sales" } }, "g_main$FilterButton");
             Page csv = found.Post(null, null, "g_main$g_mainExportButton");
             Assert.StartsWith("text/csv", csv.ContentType);

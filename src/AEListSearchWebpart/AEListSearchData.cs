@@ -876,6 +876,8 @@ namespace AEListSearchWebpart
             response.ContentEncoding = Encoding.UTF8;
             response.AddHeader("Content-Disposition", "attachment; filename=\"" + myList.Title + ".csv\"");
             response.Write(csv.ToString());
+            response.Flush();
+            response.SuppressContent = true;
             response.End();
         }
 

@@ -87,7 +87,8 @@ namespace StandIn
         }
 
         public override string GetHttpVerbName() { return c.Request.HttpMethod; }
-        public override string GetHttpVersion() { return "HTTP/" + c.Request.ProtocolVersion; }
+        // the host buffers the whole response and HttpListener sends it: ASP.NET must not chunk a flushed response itself
+        public override string GetHttpVersion() { return "HTTP/1.0"; }
         public override string GetRawUrl() { return c.Request.RawUrl; }
         public override string GetUriPath() { return path; }
         public override string GetFilePath() { return path; }
