@@ -26,6 +26,14 @@ namespace AEListSearch.Tests
         }
     
         [Fact]
+        public void AlignmentPrefixOfTheFirstColumnIsNotPartOfItsName()
+        {
+            Page page = host.Get("/default.aspx?template=" + Uri.EscapeDataString(">Title;Department"));
+            Assert.Contains(">Title</a></th>", page.Html);
+            Assert.Contains("<td align=\"right\">Alice Archer</td>", page.Html);
+        }
+
+        [Fact]
         public void LibraryFoldersLinkIntoTheFolderWithABreadcrumb()
         {
             Page root = host.Get("/docs.aspx");

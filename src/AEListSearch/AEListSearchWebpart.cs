@@ -1732,6 +1732,7 @@ namespace AEListSearchWebpart
                 templateS = templateS.Replace(";<>", ";");
                 templateS = templateS.Replace(";>", ";");
                 templateS = templateS.Replace(";<", ";");
+                templateS = templateS.TrimStart('<', '>');
                 if (trace)
                 {
                     debugLog = debugLog + "<li>Field Template=" + HttpUtility.HtmlEncode(templateS);
