@@ -207,15 +207,7 @@ namespace AEListSearchWebpart
             {
                 foreach (SPListItem item in items)
                 {
-                    DataRow row = resultTable.NewRow();
-                    foreach (DataColumn col in resultTable.Columns)
-                    {
-                        if (col.ColumnName.StartsWith("AELS")) continue;
-                        if (myList.Fields.ContainsField(col.ColumnName))
-                            row[col] = item[col.ColumnName] ?? DBNull.Value;
-                    }
-                    row["AELSfolder"] = item.FileSystemObjectType == SPFileSystemObjectType.Folder;
-                    row["AELSurl"] = item.Url;
+                    DataRow row = ItemRow(resultTable, item);
                     if (!PassesPostFilters(row)) continue;
                     resultTable.Rows.Add(row);
                     itemIDs += (itemIDs == "" ? "" : ",") + item.ID;
@@ -234,6 +226,18 @@ namespace AEListSearchWebpart
             recipients = string.Join(";", mails.ToArray());
             if (trace) debugLog += "<li>Items=" + totalItems + "|IDs=" + itemIDs;
             ComputeTotals();
+        }
+
+        // a row of the table with the item's values of the table's columns
+        private DataRow ItemRow(DataTable table, SPListItem item)
+        {
+            DataRow row = table.NewRow();
+            foreach (DataColumn col in table.Columns)
+                if (!col.ColumnName.StartsWith("AELS") && myList.Fields.ContainsField(col.ColumnName))
+                    row[col] = item[col.ColumnName] ?? DBNull.Value;
+            row["AELSfolder"] = item.FileSystemObjectType == SPFileSystemObjectType.Folder;
+            row["AELSurl"] = item.Url;
+            return row;
         }
 
         // rows removed after the query: option postfilter and search filters marked /nocaml
@@ -524,41 +528,25 @@ namespace AEListSearchWebpart
             DataRowCollection rows = resultTable.Rows;
             if (hasTotalCountColumn || hasGlobalSumColumn)
             {
-                DataTable saved = resultTable;
-                FillAll();
-                rows = resultTable.Rows;
-                resultTable = saved;
+                DataTable all = resultTable.Clone();
+                foreach (SPListItem item in myList.GetItems(new SPQuery()))
+                    all.Rows.Add(ItemRow(all, item));
+                rows = all.Rows;
             }
             columnCount = rows.Count;
-            columnSum = 0;
-            if (!string.IsNullOrEmpty(countColumn))
-            {
-                foreach (DataRow row in rows)
-                    columnSum += NumberValue(RowValue(row, countColumn));
-                if (columnAggregate == "avg")
-                    columnAverage = rows.Count > 0 ? columnSum / rows.Count : 1;
-            }
+            columnSum = string.IsNullOrEmpty(countColumn) ? 0 : ColumnSum(rows, countColumn);
+            if (columnAggregate == "avg")
+                columnAverage = rows.Count > 0 ? columnSum / rows.Count : 1;
             for (int i = 0; i < ColSumNames.Count; i++)
-            {
-                decimal sum = 0;
-                foreach (DataRow row in rows)
-                    sum += NumberValue(RowValue(row, (string)ColSumNames[i]));
-                ColSumValue[i] = sum;
-            }
+                ColSumValue[i] = ColumnSum(rows, (string)ColSumNames[i]);
         }
 
-        private void FillAll()
+        private decimal ColumnSum(DataRowCollection rows, string column)
         {
-            DataTable all = resultTable.Clone();
-            foreach (SPListItem item in myList.GetItems(new SPQuery()))
-            {
-                DataRow row = all.NewRow();
-                foreach (DataColumn col in all.Columns)
-                    if (!col.ColumnName.StartsWith("AELS") && myList.Fields.ContainsField(col.ColumnName))
-                        row[col] = item[col.ColumnName] ?? DBNull.Value;
-                all.Rows.Add(row);
-            }
-            resultTable = all;
+            decimal sum = 0;
+            foreach (DataRow row in rows)
+                sum += NumberValue(RowValue(row, column));
+            return sum;
         }
 
         private static decimal NumberValue(object raw)
