@@ -43,6 +43,7 @@ namespace AEListSearch.Tests
             Assert.Equal(new[] { "", "Yes", "Contract", "Intern", "Permanent" }, Options(host.Get(Url("@Status=+Yes"))).ToArray());
             Assert.Equal(new[] { "Support", "Sales", "Marketing", "Engineering" }, Options(host.Get(Url("@Department/noblank/desc"))).ToArray());
             Assert.Equal(new[] { "(none)", "Contract", "Intern", "Permanent" }, Options(host.Get(Url("@Status/empty=(none)"))).ToArray());
+            Assert.Equal(new[] { "", "2/1/2018", "6/1/2018", "11/20/2018", "3/15/2019", "10/21/2019" }, Options(host.Get(Url("@Hire Date/date"))).GetRange(0, 6).ToArray());
         }
 
         [Fact]
@@ -103,6 +104,14 @@ namespace AEListSearch.Tests
             Page next = b.Post(null, null, "g_main$g_mainGridView", "Page$2");
             Assert.Equal(new[] { "Bob Baker" }, SearchTests.Names(next).ToArray());
             Assert.Contains("1 of 12 items", next.Post(null, null, "g_main$[").Html);
+        }
+
+        [Fact]
+        public void AZClearLinkHasItsResetScript()
+        {
+            Page page = host.Get("/default.aspx?azcolumn=" + Uri.EscapeDataString("Title/clear=Clear"));
+            Assert.Contains("resetAELSfilter();", page.Html);
+            Assert.Contains("function resetAELSfilter(id)", SearchTests.Scripts(host, page));
         }
     }
 }

@@ -44,6 +44,22 @@ namespace AEListSearch.Tests
         }
 
         [Fact]
+        public void NoDuplicatesShowsTheTopRowOfEachGroup()
+        {
+            Page page = host.Get("/default.aspx?pagesize=0&groupby=Status&options=noduplicates=1");
+            Assert.Equal(new[] { "Betty Brooks", "Hannah Hughes", "Alice Archer" }, SearchTests.Names(page).ToArray());
+            Assert.Contains(".ms-gb {display:none}", page.Html);
+        }
+
+        [Fact]
+        public void UnknownGroupByColumnShowsTheListUngrouped()
+        {
+            Page page = host.Get("/default.aspx?pagesize=0&groupby=Nosuch");
+            Assert.Equal(12, page.Rows().Count);
+            Assert.DoesNotContain("GetData Error", page.Html);
+        }
+
+        [Fact]
         public void GroupHeadersShowApprovalStatusNames()
         {
             Page page = host.Get("/default.aspx?pagesize=0&groupby=Approval Status");
@@ -110,6 +126,16 @@ namespace AEListSearch.Tests
             Assert.Equal("Julia Jensen", SearchTests.Names(active)[0]);
             Page tab = host.Get("/tabs.aspx").Post(null, null, "g_tabs", "AELSTab_Active Staff");
             Assert.Equal(9, tab.Rows().Count);
+        }
+
+        [Fact]
+        public void ViewTabAndTabviewCountOnlyForThePartWithViews()
+        {
+            Page tab = host.Get("/tabs.aspx").Post(null, null, "g_tabs", "AELSTab_Active Staff");
+            Assert.Equal(12, tab.Rows("g_all").Count);
+            Page query = host.Get("/tabs.aspx?tabview=Active%20Staff");
+            Assert.Equal(9, query.Rows("g_tabs").Count);
+            Assert.Equal(12, query.Rows("g_all").Count);
         }
     }
 }

@@ -53,6 +53,18 @@ namespace AEListSearch.Tests
         }
 
         [Fact]
+        public void AndFirstAndAndLastFilterAndTheirBoxOnlyWhenItIsFilled()
+        {
+            string url = "/default.aspx?pagesize=0&searchbox=" + System.Uri.EscapeDataString("Status;Title;Department") + "&options=orfilter=1|";
+            Page page = host.Get(url + "andfirstfilter=1");
+            List<string> boxes = page.TextBoxes();
+            Assert.Equal(new[] { "Alice Archer", "Diana Dorsey", "Hannah Hughes" }, Names(page.Post(new Dictionary<string, string> { { boxes[1], "Ali" }, { boxes[2], "Marketing" } }, "g_main$FilterButton")).ToArray());
+            Assert.Equal(new[] { "Diana Dorsey" }, Names(page.Post(new Dictionary<string, string> { { boxes[0], "Contract" }, { boxes[1], "Ali" }, { boxes[2], "Marketing" } }, "g_main$FilterButton")).ToArray());
+            page = host.Get(url + "andlastfilter=1");
+            Assert.Equal(new[] { "Alice Archer", "Betty Brooks", "Diana Dorsey", "George Grant" }, Names(page.Post(new Dictionary<string, string> { { boxes[0], "Contract" }, { boxes[1], "Ali" } }, "g_main$FilterButton")).ToArray());
+        }
+
+        [Fact]
         public void MandatoryFilterShowsNoRowsUntilFilled()
         {
             Page page = host.Get("/default.aspx?pagesize=0&searchbox=Title/mandatory");
@@ -65,6 +77,8 @@ namespace AEListSearch.Tests
         {
             Page page = host.Get("/default.aspx?pagesize=0&searchbox=Manager/nocaml");
             Assert.Equal(4, page.Post(Set(page.TextBoxes()[0], "ann"), "g_main$FilterButton").Rows().Count);
+            page = host.Get("/default.aspx?pagesize=0&template=Title&searchbox=Manager/nocaml");
+            Assert.Equal(new[] { "Alice Archer", "Bob Baker", "Edward Ellis", "Julia Jensen" }, Names(page.Post(Set(page.TextBoxes()[0], "Carl"), "g_main$FilterButton")).ToArray());
         }
 
         [Fact]
@@ -72,10 +86,16 @@ namespace AEListSearch.Tests
         {
             Page page = host.Get("/default.aspx?options=resetbutton=Reset");
             Assert.Contains("onclick='resetAELSfilter(\"g_main\")'", page.Html);
+            Assert.Contains("function resetAELSfilter(id)", Scripts(host, page));
+        }
+
+        // the scripts that the page loads from web resources
+        internal static string Scripts(SiteHost host, Page page)
+        {
             string scripts = "";
             foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(page.Html, "src=\"(/WebResource.axd[^\"]*)\""))
                 scripts += host.Get(System.Web.HttpUtility.HtmlDecode(m.Groups[1].Value)).Html;
-            Assert.Contains("function resetAELSfilter(id)", scripts);
+            return scripts;
         }
 
         internal static List<string> Names(Page page)

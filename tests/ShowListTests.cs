@@ -34,6 +34,13 @@ namespace AEListSearch.Tests
         }
 
         [Fact]
+        public void ApprovalStatusShowsItsName()
+        {
+            List<string> rows = host.Get("/default.aspx?template=" + Uri.EscapeDataString("Title;Approval Status")).Rows();
+            Assert.Equal(new[] { "Alice Archer|Approved", "Betty Brooks|Pending" }, rows.GetRange(0, 2).ToArray());
+        }
+
+        [Fact]
         public void LibraryFoldersLinkIntoTheFolderWithABreadcrumb()
         {
             Page root = host.Get("/docs.aspx");
@@ -53,6 +60,13 @@ namespace AEListSearch.Tests
             Assert.Equal(12, Regex.Matches(page.Html, "<div class=AELScard>").Count);
             Assert.Contains("<div class=AELScardcaption>Department</div><div class=AELScardfield>Sales</div>", page.Html);
             Assert.DoesNotContain("class=\"AELStable", page.Html);
+        }
+
+        [Fact]
+        public void CardsLinkTheirFieldsAsTheGridDoes()
+        {
+            Assert.Contains("<div class=AELScardfield><a href='/Lists/Employees/DispForm.aspx?ID=1'>Alice Archer</a></div>", host.Get("/default.aspx?style=Cards&detailview=Title").Html);
+            Assert.Contains("/Shared%20Documents/Handbook.pdf'>Handbook.pdf</a></div>", host.Get("/docs.aspx?style=Folders").Html);
         }
 
         [Fact]

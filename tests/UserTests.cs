@@ -24,6 +24,13 @@ namespace AEListSearch.Tests
         }
 
         [Fact]
+        public void FieldConnectionTakesAYesNoValue()
+        {
+            Assert.Equal(new[] { "Charles Carter|False", "George Grant|False", "Kevin King|False" }, host.Get("/connect.aspx?active=No").Rows("g_activity").ToArray());
+            Assert.Equal(9, host.Get("/connect.aspx?active=Yes").Rows("g_activity").Count);
+        }
+
+        [Fact]
         public void EditModeShowsTheEditorPartAndHidesTheSearchButton()
         {
             Page page = host.Get("/default.aspx?DisplayMode=Design");
@@ -62,6 +69,14 @@ namespace AEListSearch.Tests
             Assert.Matches("function printListSearch\\d+\\(wpid\\)", page.Html);
             Assert.Contains("<a href='mailto:alice.archer@example.com;betty.brooks@example.com;bob.baker@example.com;", page.Html);
             Assert.Contains(";kevin.king@example.com?subject=Team'", page.Html);
+        }
+
+        [Fact]
+        public void EachMailButtonStartsFromTheRecipients()
+        {
+            Page page = host.Get("/default.aspx?options=mail=Email|mailbutton=A;B|mailsubject=S1;S2");
+            Assert.Contains(";kevin.king@example.com?subject=S1'", page.Html);
+            Assert.Contains(";kevin.king@example.com?subject=S2'", page.Html);
         }
 
         [Fact]

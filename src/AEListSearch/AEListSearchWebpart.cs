@@ -2127,6 +2127,7 @@ namespace AEListSearchWebpart
                         if (btnAZ.ID == "]")
                         {
                             btnAZ.OnClientClick = "resetAELSfilter()";
+                            Page.ClientScript.RegisterClientScriptResource(this.GetType(), "AEListSearchWebpart.reset.js");
                         }
                         btnAZ.CssClass = "AZlink";
                         btnAZ.Click += new EventHandler(azSubmit_Click);

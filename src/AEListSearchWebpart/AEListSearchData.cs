@@ -19,6 +19,7 @@ namespace AEListSearchWebpart
     {
         DataTable resultTable;
         List<string> postFilterText = new List<string>();
+        List<int> filterOfCondition = new List<int>();
         bool mandatoryMissing = false;
         object lastGroupValue = null;
 
@@ -73,9 +74,9 @@ namespace AEListSearchWebpart
 
                 // the view: tab posted back, refresh query string, defaultview option or the first name, dropdown
                 string postArg = HttpContext.Current.Request["__EVENTARGUMENT"];
-                if (Page.IsPostBack && postArg != null && postArg.StartsWith("AELSTab_"))
+                if (Page.IsPostBack && postArg != null && postArg.StartsWith("AELSTab_") && HttpContext.Current.Request["__EVENTTARGET"] == ID)
                     selViewName = postArg.Substring(8);
-                else if (!Page.IsPostBack && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["tabview"]))
+                else if (!Page.IsPostBack && Vnames != null && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["tabview"]))
                     selViewName = HttpContext.Current.Request.QueryString["tabview"];
                 else if (!Page.IsPostBack && Vnames != null)
                     selViewName = string.IsNullOrEmpty(defaultViewName) ? Vnames[0] : defaultViewName;
@@ -115,9 +116,9 @@ namespace AEListSearchWebpart
                 List<string> filters = SearchFilterConditions();
                 if (filters.Count > 0)
                 {
-                    if (orFilter && andFirstFilter && filters.Count > 1)
+                    if (orFilter && andFirstFilter && filters.Count > 1 && filterOfCondition[0] == 0)
                         conditions.Add("<And>" + filters[0] + CamlJoin("Or", filters.GetRange(1, filters.Count - 1)) + "</And>");
-                    else if (orFilter && andLastFilter && filters.Count > 1)
+                    else if (orFilter && andLastFilter && filters.Count > 1 && filterOfCondition[filters.Count - 1] == sFilter.Length - 1)
                         conditions.Add("<And>" + CamlJoin("Or", filters.GetRange(0, filters.Count - 1)) + filters[filters.Count - 1] + "</And>");
                     else
                         conditions.Add(CamlJoin(orFilter ? "Or" : "And", filters));
@@ -154,7 +155,7 @@ namespace AEListSearchWebpart
                         sortDirection = "desc";
                     }
                 }
-                if (!string.IsNullOrEmpty(groupBy))
+                if (HasGroupField)
                     order += "<FieldRef Name='" + InternalName(groupBy) + "'/>";
                 if (!string.IsNullOrEmpty(sortColumn))
                     order += "<FieldRef Name='" + InternalName(sortColumn) + "'" + (sortDirection == "desc" ? " Ascending='FALSE'" : "") + "/>";
@@ -195,6 +196,7 @@ namespace AEListSearchWebpart
             foreach (string extra in new string[] { groupBy, xmitColumn, countColumn })
                 if (!string.IsNullOrEmpty(extra)) names.Add(extra);
             foreach (string sumName in ColSumNames) names.Add(sumName);
+            foreach (string postFilterColumn in postFilterColumns) names.Add(postFilterColumn);
             if (hasEmailColumns) names.AddRange(emailColumns);
             resultTable = new DataTable();
             foreach (string name in names)
@@ -203,12 +205,19 @@ namespace AEListSearchWebpart
             resultTable.Columns.Add("AELSurl", typeof(string));
             itemIDs = "";
             List<string> mails = new List<string>();
+            List<string> topGroups = new List<string>();
             if (items != null)
             {
                 foreach (SPListItem item in items)
                 {
                     DataRow row = ItemRow(resultTable, item);
                     if (!PassesPostFilters(row)) continue;
+                    if (groupByTopOnly && HasGroupField)
+                    {
+                        string group = CleanValue(RowValue(row, groupBy));
+                        if (topGroups.Contains(group)) continue;
+                        topGroups.Add(group);
+                    }
                     resultTable.Rows.Add(row);
                     itemIDs += (itemIDs == "" ? "" : ",") + item.ID;
                     if (hasEmailColumns)
@@ -266,6 +275,7 @@ namespace AEListSearchWebpart
             List<string> conds = new List<string>();
             currentFilter = "";
             postFilterText.Clear();
+            filterOfCondition.Clear();
             if (sFilter == null)
                 return conds;
             for (int j = 0; j < sFilter.Length; j++)
@@ -338,7 +348,11 @@ namespace AEListSearchWebpart
                     SPField field = myList.Fields[column];
                     cond = CamlCondition("Eq", column, ValueType(field, false, false), value);
                 }
-                if (cond != null) conds.Add(cond);
+                if (cond != null)
+                {
+                    conds.Add(cond);
+                    filterOfCondition.Add(j);
+                }
                 if (value != "") currentFilter += (currentFilter == "" ? "" : ", ") + value;
             }
             if (filterSubmitted)
@@ -426,6 +440,8 @@ namespace AEListSearchWebpart
                 {
                     if (comboIsNumeric[j])
                         distinct.Sort((a, b) => Convert.ToInt64(a).CompareTo(Convert.ToInt64(b)));
+                    else if (comboShortDate[j])
+                        distinct.Sort((a, b) => DateTime.Parse(a).CompareTo(DateTime.Parse(b)));
                     else
                         distinct.Sort(StringComparer.CurrentCultureIgnoreCase);
                 }
@@ -448,7 +464,7 @@ namespace AEListSearchWebpart
             {
                 string column = myProvider.Schema.Name;
                 if (myList.Fields.ContainsField(column))
-                    conds.Add(CamlCondition("Eq", column, ValueType(myList.Fields[column], false, false), myConnField));
+                    conds.Add(CamlCondition("Eq", column, ValueType(myList.Fields[column], false, false), BooleanValue(myList.Fields[column], myConnField)));
                 if (trace) debugLog += "<li>Field connection " + column + "=" + myConnField;
             }
             int connections = 0;
@@ -479,6 +495,11 @@ namespace AEListSearchWebpart
                 conds.Add(CamlJoin("Or", ors));
             }
             return conds;
+        }
+
+        private bool HasGroupField
+        {
+            get { return !string.IsNullOrEmpty(groupBy) && myList.Fields.ContainsField(groupBy); }
         }
 
         private string InternalName(string column)
@@ -588,7 +609,7 @@ namespace AEListSearchWebpart
                 bf.Visible = !hiddens[j].TrimStart('<', '>').StartsWith("!");
                 grid.Columns.Add(bf);
             }
-            if (!string.IsNullOrEmpty(groupBy) && myList.Fields.ContainsField(groupBy))
+            if (HasGroupField)
             {
                 grid.AllowGrouping = true;
                 grid.GroupField = groupBy;
@@ -621,7 +642,7 @@ namespace AEListSearchWebpart
                     for (int j = 0; j < columns.Length; j++)
                     {
                         if (hiddens[j].TrimStart('<', '>').StartsWith("!")) continue;
-                        sb.Append("<div class=AELScardcaption>" + headers[j] + "</div><div class=AELScardfield>" + FormatValue(j, row) + "</div>");
+                        sb.Append("<div class=AELScardcaption>" + headers[j] + "</div><div class=AELScardfield>" + LinkedValue(j, row) + "</div>");
                     }
                 }
                 sb.Append("</div>");
@@ -666,6 +687,11 @@ namespace AEListSearchWebpart
                 if (format == "") format = !string.IsNullOrEmpty(dateFormat) ? dateFormat : (date.TimeOfDay.Ticks == 0 ? "d" : "g");
                 html = string.Format("{0:" + format + "}", date);
             }
+            else if (field != null && field.Type == SPFieldType.ModStat)
+            {
+                int status = Convert.ToInt32(raw);
+                html = HttpUtility.HtmlEncode(status < approvalStatus.Length ? approvalStatus[status] : raw.ToString());
+            }
             else if (raw is double || raw is int || raw is decimal)
             {
                 if (format == "") format = field != null && field.Type == SPFieldType.Currency ? "C2" : "#,##0.##";
@@ -693,6 +719,29 @@ namespace AEListSearchWebpart
             return html;
         }
 
+        // a field's HTML in the grid and the cards: the value with the folder, document and detail links
+        private string LinkedValue(int j, DataRow row)
+        {
+            string html = FormatValue(j, row);
+            string id = CleanValue(RowValue(row, idColumn));
+            if ((bool)row["AELSfolder"] && columns[j] == "Name")
+                html = "<a href='" + FolderLink(CleanValue(RowValue(row, columns[j]))) + "'>" + html + "</a>";
+            else if ((isDocumentLibrary && columns[j] == "Name") || columns[j] == docLinkColumn)
+                html = "<a href='" + HttpUtility.UrlPathEncode(myWeb.Url + "/" + row["AELSurl"]) + "'" + target + ">" + html + "</a>";
+            else if (columns[j] == detailViewColumn && id != "")
+            {
+                string page = detailView;
+                if (string.IsNullOrEmpty(page) || page == "detailview")
+                    page = detailViewEdit ? myList.DefaultEditFormUrl : myList.DefaultDisplayFormUrl;
+                string url = page + (page.Contains("?") ? "&" : "?") + "ID=" + id;
+                if (detailViewPopup)
+                    html = "<a href='#' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + url + "', title:'" + detailViewTitle + "', width:" + popupWidth + ", height:" + popupHeight + ", dialogReturnValueCallback:AELSRefreshCallback2})}tdql1();return false;\">" + html + "</a>";
+                else
+                    html = "<a href='" + url + "'" + target + ">" + html + "</a>";
+            }
+            return html;
+        }
+
         // cell rendering: values as SharePoint shows them, links, totals in the footer
         protected void gv_RowDataBound(Object sender, GridViewRowEventArgs e)
         {
@@ -707,8 +756,6 @@ namespace AEListSearchWebpart
             {
                 DataRow row = ((DataRowView)e.Row.DataItem).Row;
                 if (groupSubtotals) AddSubtotalRow(e.Row, RowValue(row, groupBy));
-                bool isFolder = (bool)row["AELSfolder"];
-                string id = CleanValue(RowValue(row, idColumn));
                 for (int j = 0; j < columns.Length; j++)
                 {
                     TableCell cell = e.Row.Cells[j + offset];
@@ -717,24 +764,8 @@ namespace AEListSearchWebpart
                         cell.Text = NumberValue(RowValue(row, columns[j])).ToString(CultureInfo.InvariantCulture);
                         continue;
                     }
-                    string html = FormatValue(j, row);
-                    if (isFolder && columns[j] == "Name")
-                        html = "<a href='" + FolderLink(CleanValue(RowValue(row, columns[j]))) + "'>" + html + "</a>";
-                    else if ((isDocumentLibrary && columns[j] == "Name") || columns[j] == docLinkColumn)
-                        html = "<a href='" + HttpUtility.UrlPathEncode(myWeb.Url + "/" + row["AELSurl"]) + "'" + target + ">" + html + "</a>";
-                    else if (columns[j] == detailViewColumn && id != "")
-                    {
-                        string page = detailView;
-                        if (string.IsNullOrEmpty(page) || page == "detailview")
-                            page = detailViewEdit ? myList.DefaultEditFormUrl : myList.DefaultDisplayFormUrl;
-                        string url = page + (page.Contains("?") ? "&" : "?") + "ID=" + id;
-                        if (detailViewPopup)
-                            html = "<a href='#' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + url + "', title:'" + detailViewTitle + "', width:" + popupWidth + ", height:" + popupHeight + ", dialogReturnValueCallback:AELSRefreshCallback2})}tdql1();return false;\">" + html + "</a>";
-                        else
-                            html = "<a href='" + url + "'" + target + ">" + html + "</a>";
-                    }
                     if (!string.IsNullOrEmpty(styles[j])) cell.Attributes["style"] = styles[j];
-                    cell.Text = html;
+                    cell.Text = LinkedValue(j, row);
                 }
                 if (offset == 1)
                 {

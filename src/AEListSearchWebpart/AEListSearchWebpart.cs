@@ -573,6 +573,7 @@ namespace AEListSearchWebpart
             for (int i = 0; i < mButList.Length; i++)
             {
               string sub = "";
+              toList = recipients;
               if (!string.IsNullOrEmpty(mailSubject))
               {
                 if (i < mSubList.Length) sub = mSubList[i];
