@@ -1,5 +1,6 @@
 // Stand-in for ASP.NET's WebPartManager and WebPartDisplayMode (System.Web.UI.WebControls.WebParts), which Mono's
-// System.Web lacks; the web part's references to them are retargeted to this assembly after its build (DESIGN.md).
+// System.Web lacks, and for WebPart.SetPersonalizationDirty(), which Mono's throws; the web part's references to them
+// are retargeted to this assembly after its build (DESIGN.md).
 namespace System.Web.UI.WebControls.WebParts
 {
     public class WebPartDisplayMode
@@ -30,5 +31,9 @@ namespace System.Web.UI.WebControls.WebParts
         {
             get { return Page != null && Page.Request.QueryString["DisplayMode"] == "Design" ? EditDisplayMode : BrowseDisplayMode; }
         }
+
+        // The web part's calls of its own SetPersonalizationDirty() are retargeted here. Nothing to mark: the host's
+        // personalization store saves the properties a request changed when the page's state is saved.
+        public static void SetPersonalizationDirty(WebPart webPart) { }
     }
 }
