@@ -49,8 +49,9 @@ namespace AEListSearch.Tests
             Assert.Contains("Edit Template..</a>", page.Html);
             try
             {
-                page.Post(null, null, target, "AELSg_main" + "Title|Name;Department");
-                Assert.Equal("Alice Archer|Sales", host.Get("/default.aspx").Rows()[0]);
+                Page saved = page.Post(null, null, target, "AELSg_main" + "Title|Name;\r\nDepartment;\r\n>Salary=C0");
+                Assert.DoesNotContain("CreateChildControls Error", saved.Html);
+                Assert.Equal("Alice Archer|Sales|$52,000", host.Get("/default.aspx").Rows()[0]);
             }
             finally
             {

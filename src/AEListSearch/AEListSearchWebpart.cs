@@ -3565,7 +3565,7 @@ namespace AEListSearchWebpart
                             debugLog = debugLog + "<br>..updating:" + element;  
                         }
                         string valueToBeSaved = postargu.Substring(webPartID.Length);
-                        valueToBeSaved = valueToBeSaved.Replace(Environment.NewLine, "´");
+                        valueToBeSaved = valueToBeSaved.Replace("\r\n", "´").Replace("\n", "´");
                         if (element == "Template")
                         {
                             Template = valueToBeSaved;
