@@ -3,9 +3,11 @@
 // Mono's WebPart cannot render its own begin tag: WebPart.Direction throws), and in edit mode (?DisplayMode=Design)
 // shows each part's editor parts under it, as SharePoint's tool pane does. It activates the page's web part connections
 // (SPWebPartConnection controls) at LoadComplete and keeps the parts' personalized properties (PersonalizationStore).
+// It writes SharePoint's page scripts (the stand-in PageScripts.js) into every page, as SharePoint's master page includes them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls.Adapters;
@@ -41,6 +43,15 @@ namespace StandIn
         {
             foreach (SPWebPartConnection connection in Descendants<SPWebPartConnection>(this)) connection.Activate();
             base.OnLoadComplete(e);
+        }
+
+        static readonly string PageScripts = new StreamReader(typeof(SharePointPage).Assembly.GetManifestResourceStream("StandIn.PageScripts.js")).ReadToEnd();
+
+        // SharePoint's page scripts come before the web parts' scripts, which call them
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            ClientScript.RegisterClientScriptBlock(typeof(SharePointPage), "PageScripts", PageScripts, true);
         }
 
         // saves what the request changed in the parts' personalizable properties
