@@ -205,6 +205,7 @@ namespace AEListSearchWebpart
             resultTable.Columns.Add("AELSurl", typeof(string));
             itemIDs = "";
             List<string> mails = new List<string>();
+            bool topRowsOnly = groupByTopOnly && HasGroupField;
             List<string> topGroups = new List<string>();
             if (items != null)
             {
@@ -212,7 +213,7 @@ namespace AEListSearchWebpart
                 {
                     DataRow row = ItemRow(resultTable, item);
                     if (!PassesPostFilters(row)) continue;
-                    if (groupByTopOnly && HasGroupField)
+                    if (topRowsOnly)
                     {
                         string group = CleanValue(RowValue(row, groupBy));
                         if (topGroups.Contains(group)) continue;
