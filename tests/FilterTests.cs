@@ -107,6 +107,15 @@ namespace AEListSearch.Tests
         }
 
         [Fact]
+        public void AZStylesStayInTheirAttributesAndHoverNeedsNoActiveStyle()
+        {
+            Assert.Contains("style='font-family:&#39;Segoe UI&#39;'>", host.Get("/default.aspx?azcolumn=" + Uri.EscapeDataString("Title/style=font-family:'Segoe UI'")).Html);
+            Page hover = host.Get("/default.aspx?azcolumn=Title/hoverstyle=red");
+            Assert.DoesNotContain("AZ Filter Create Error", hover.Html);
+            Assert.Contains(" onmouseover=\"this.style.background='red';\" onmouseout=\"this.style.background='#0072C6'\">&nbsp;A&nbsp;", hover.Html);
+        }
+
+        [Fact]
         public void AZClearLinkHasItsResetScript()
         {
             Page page = host.Get("/default.aspx?azcolumn=" + Uri.EscapeDataString("Title/clear=Clear"));

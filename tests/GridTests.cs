@@ -126,6 +126,8 @@ namespace AEListSearch.Tests
             Assert.Equal("Julia Jensen", SearchTests.Names(active)[0]);
             Page tab = host.Get("/tabs.aspx").Post(null, null, "g_tabs", "AELSTab_Active Staff");
             Assert.Equal(9, tab.Rows().Count);
+            Page spfx = host.Get("/tabs.aspx?ifr=7&view=Active Staff;Bob's View|tabs");
+            Assert.Contains("'AELSTab_Bob\\u0027s View');javascript:return false;\">Bob&#39;s View</td>", spfx.Html);
         }
 
         [Fact]

@@ -87,6 +87,7 @@ namespace AEListSearch.Tests
             Page page = host.Get("/default.aspx?options=resetbutton=Reset");
             Assert.Contains("onclick='resetAELSfilter(\"g_main\")'", page.Html);
             Assert.Contains("function resetAELSfilter(id)", Scripts(host, page));
+            Assert.Contains("value='Don&#39;t filter'", host.Get("/default.aspx?options=resetbutton=Don't filter").Html);
         }
 
         // the scripts that the page loads from web resources

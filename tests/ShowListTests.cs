@@ -26,6 +26,16 @@ namespace AEListSearch.Tests
         }
     
         [Fact]
+        public void QueryAndItemValuesStayTextInTheMarkup()
+        {
+            Assert.Contains(">Status: Sales &amp; Support</p>", host.Get("/connect.aspx?status=Sales%20%26%20Support").Html);
+            Assert.Contains("'>Intern</p>", host.Get("/default.aspx?options=breadcrumbs=dept;status&status=Intern").Html);
+            Assert.Contains("'>R&amp;D&nbsp;&raquo;&nbsp;Intern</p>", host.Get("/default.aspx?options=breadcrumbs=dept;status&dept=R%26D&status=Intern").Html);
+            Assert.Contains("location.href = '/default.aspx?ifr=7&q=Bob\\u0027s';", host.Get("/default.aspx?ifr=7&q=Bob's").Html);
+            Assert.Contains("<a href='http://diana.example.com/diana&#39;s-blog'>", host.Get("/default.aspx?pagesize=0").Html);
+        }
+
+        [Fact]
         public void AlignmentPrefixOfTheFirstColumnIsNotPartOfItsName()
         {
             Page page = host.Get("/default.aspx?template=" + Uri.EscapeDataString(">Title;Department"));
@@ -83,6 +93,9 @@ namespace AEListSearch.Tests
             string caml = "<Eq><FieldRef Name='Department'/><Value Type='Lookup'>[PageFieldValue:PageDepartment]</Value></Eq>";
             Assert.Equal(new[] { "Alice Archer", "Edward Ellis", "Kevin King" }, SearchTests.Names(host.Get("/default.aspx?options=caml=" + Uri.EscapeDataString(caml))).ToArray());
             Assert.Equal(2, host.Get("/default.aspx?options=rowlimit=2").Rows().Count);
+            Page rnd = host.Get("/views.aspx?options=caml=" + Uri.EscapeDataString(caml));
+            Assert.DoesNotContain("Error", rnd.Html);
+            Assert.Empty(rnd.Rows());
         }
 
         [Fact]

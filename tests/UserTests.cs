@@ -81,6 +81,14 @@ namespace AEListSearch.Tests
         }
 
         [Fact]
+        public void MailButtonsCarryTheQueryValuesEncoded()
+        {
+            Page page = host.Get("/default.aspx?options=mail=Email|mailbutton=Mail;Ask/form|mailsubject={subj}&subj=Bob's list");
+            Assert.Contains(";kevin.king@example.com?subject=Bob%27s%20list'", page.Html);
+            Assert.Contains("&subj=Bob%27s+list', title:'Ask'", page.Html);
+        }
+
+        [Fact]
         public void ReaderGetsNoAuthorLinksAndNonMemberNoMailLink()
         {
             string url = "/default.aspx?addnewitem=1&options=mail=Email|mailgroup=Mail Senders";

@@ -675,7 +675,7 @@ namespace AEListSearchWebpart
                         }
                         case "newflag":
                         {
-                            newFlag = "<img src='" + setting + "' alt='New' title='New' class='ms-newgif' />";
+                            newFlag = "<img src='" + HttpUtility.HtmlAttributeEncode(setting) + "' alt='New' title='New' class='ms-newgif' />";
                             break;
                         }
                         case "newflagcolumn":
@@ -1963,7 +1963,7 @@ namespace AEListSearchWebpart
                                 {
                                     resetButton = SPUtility.GetLocalizedString("$Resources:ResetButton", "AELS", lcid);
                                 }
-                                this.Controls.Add(new LiteralControl("&nbsp;<input class='UserButton AELSButton' type='button' onclick='resetAELSfilter(\"" + this.ID + "\")' value='" + resetButton + "' />"));
+                                this.Controls.Add(new LiteralControl("&nbsp;<input class='UserButton AELSButton' type='button' onclick='resetAELSfilter(\"" + this.ID + "\")' value='" + HttpUtility.HtmlAttributeEncode(resetButton) + "' />"));
                                 Page.ClientScript.RegisterClientScriptResource(this.GetType(), "AEListSearchWebpart.reset.js");
                             }
                             if (!string.IsNullOrEmpty(refreshButton))
@@ -1972,7 +1972,7 @@ namespace AEListSearchWebpart
                                 {
                                     refreshButton = SPUtility.GetLocalizedString("$Resources:RefreshButton", "AELS", lcid);
                                 }
-                                this.Controls.Add(new LiteralControl("&nbsp;<input class=\"UserButton AELSButton\" type=\"button\" onclick='refreshAELSpage()' value='" + refreshButton + "' />"));
+                                this.Controls.Add(new LiteralControl("&nbsp;<input class=\"UserButton AELSButton\" type=\"button\" onclick='refreshAELSpage()' value='" + HttpUtility.HtmlAttributeEncode(refreshButton) + "' />"));
                             }
                         }
                         int tbp = headerText.IndexOf("{textfilter}");
@@ -2006,7 +2006,7 @@ namespace AEListSearchWebpart
                         {
                             azStyle = "background-color:#0072C6;color:white;margin-right:3px;padding:3px;padding-bottom:2px";
                         }
-                        azStyleActive = System.Configuration.ConfigurationSettings.AppSettings["AELS_AZstyleActive"];
+                        azStyleActive = System.Configuration.ConfigurationSettings.AppSettings["AELS_AZstyleActive"] ?? "";
                         azChars = System.Configuration.ConfigurationSettings.AppSettings["AESD_AZ"];
                         if (string.IsNullOrEmpty(azChars))
                         {
@@ -2040,7 +2040,7 @@ namespace AEListSearchWebpart
                         if (azColumn.Contains("/clear="))
                         {
                             int posAZC = azColumn.IndexOf("/clear=");
-                            azClear = azColumn.Substring(posAZC + 7);
+                            azClear = HttpUtility.HtmlEncode(azColumn.Substring(posAZC + 7));
                             azColumn = azColumn.Substring(0, posAZC);
                         }
                         if (string.IsNullOrEmpty(azClear))
@@ -2087,8 +2087,8 @@ namespace AEListSearchWebpart
                             {
                                 debugLog = debugLog + "<li>Mouseout Color=" + mouseoutColor;
                             }
-                            onmouseoverStyle = " onmouseover=\"this.style.background='" + azStyleHover +
-                                               "';\" onmouseout=\"this.style.background='" + mouseoutColor + "'\"";
+                            onmouseoverStyle = " onmouseover=\"this.style.background='" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(azStyleHover)) +
+                                               "';\" onmouseout=\"this.style.background='" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(mouseoutColor)) + "'\"";
                             string activeColor = "#FF8A00";
                             string[] pi = azStyleActive.Split(';');
                             for (int i = 0; i < pi.Length; i++)
@@ -2098,8 +2098,8 @@ namespace AEListSearchWebpart
                                     activeColor = pi[i].Substring(17);
                                 }
                             }
-                            activeHover = " onmouseover=\"this.style.background='" + azStyleHover +
-                                               "';\" onmouseout=\"this.style.background='" + activeColor + "'\"";
+                            activeHover = " onmouseover=\"this.style.background='" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(azStyleHover)) +
+                                               "';\" onmouseout=\"this.style.background='" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(activeColor)) + "'\"";
                         }
                     if (!viewAll)
                     {
@@ -2114,7 +2114,7 @@ namespace AEListSearchWebpart
                     {
                         LinkButton btnAZ = new LinkButton();
                         btnAZ.ID = azChars[kz].ToString();
-                        string btnTextChar = azChars[kz].ToString();
+                        string btnTextChar = HttpUtility.HtmlEncode(azChars[kz].ToString());
                         if (btnAZ.ID == "[")
                         {
                             btnTextChar = localeString[1].Replace(" ", "&nbsp;");
@@ -2123,7 +2123,7 @@ namespace AEListSearchWebpart
                         {
                             btnTextChar = azClear;
                         }
-                        btnAZ.Text = "<span class=AESDazcharacter style='" + azStyle + "'"+ onmouseoverStyle + ">&nbsp;" + btnTextChar + "&nbsp;</span><span style='color:#d0d0d0'>" + azSeparator + "</span>";
+                        btnAZ.Text = "<span class=AESDazcharacter style='" + HttpUtility.HtmlAttributeEncode(azStyle) + "'"+ onmouseoverStyle + ">&nbsp;" + btnTextChar + "&nbsp;</span><span style='color:#d0d0d0'>" + azSeparator + "</span>";
                         if (btnAZ.ID == "]")
                         {
                             btnAZ.OnClientClick = "resetAELSfilter()";
@@ -2181,8 +2181,9 @@ namespace AEListSearchWebpart
                                     Vnames[t] = vIcon.Substring(0, vfp);
                                     vIcon = vIcon.Substring(vfp + 1);
                                 }
-                                string btnView = " ONCLICK=\"javascript:__doPostBack('" + this.ID + "', 'AELSTab_" + Vnames[t] + "');javascript:return false;\"";
-                                viewTabs = viewTabs + "<td id='AELStab" + this.ID + "_" + Vnames[t].Replace(" ", "").Replace(".", "").Replace(":", "_") + "' title='select View..' class=AELSTab style='" + tabCss + "'" + btnView + ">" + vIcon + "</td>";
+                                else vIcon = HttpUtility.HtmlEncode(vIcon);
+                                string btnView = " ONCLICK=\"javascript:__doPostBack('" + this.ID + "', 'AELSTab_" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(Vnames[t])) + "');javascript:return false;\"";
+                                viewTabs = viewTabs + "<td id='AELStab" + this.ID + "_" + HttpUtility.HtmlAttributeEncode(Vnames[t].Replace(" ", "").Replace(".", "").Replace(":", "_")) + "' title='select View..' class=AELSTab style='" + tabCss + "'" + btnView + ">" + vIcon + "</td>";
                             }
                         }
                     }
@@ -3212,7 +3213,7 @@ namespace AEListSearchWebpart
                                             {
                                                 resetButton = SPUtility.GetLocalizedString("$Resources:ResetButton", "AELS", lcid);
                                             }
-                                            this.Controls.Add(new LiteralControl("&nbsp;<input class='" + resetButtonClass + "' type='button' onclick='resetAELSfilter(\"" + this.ID + "\")' value='" + resetButton + "' />"));
+                                            this.Controls.Add(new LiteralControl("&nbsp;<input class='" + HttpUtility.HtmlAttributeEncode(resetButtonClass) + "' type='button' onclick='resetAELSfilter(\"" + this.ID + "\")' value='" + HttpUtility.HtmlAttributeEncode(resetButton) + "' />"));
                                             Page.ClientScript.RegisterClientScriptResource(this.GetType(), "AEListSearchWebpart.reset.js");
                                         }
                                         if (!string.IsNullOrEmpty(refreshButton))
@@ -3221,7 +3222,7 @@ namespace AEListSearchWebpart
                                             {
                                                 refreshButton = SPUtility.GetLocalizedString("$Resources:RefreshButton", "AELS", lcid);
                                             }
-                                            this.Controls.Add(new LiteralControl("&nbsp;<input class='" + refreshButtonClass + "' type='button' onclick='refreshAELSpage()' value='" + refreshButton + "' />"));
+                                            this.Controls.Add(new LiteralControl("&nbsp;<input class='" + HttpUtility.HtmlAttributeEncode(refreshButtonClass) + "' type='button' onclick='refreshAELSpage()' value='" + HttpUtility.HtmlAttributeEncode(refreshButton) + "' />"));
 
                                         }
                                         if (_SearchFilterVertical || (columnFilter > 0))

@@ -167,7 +167,7 @@ namespace AEListSearchWebpart
                             SPListItem item = web.GetListItem(listItemUrl);
                             if (item != null && item.ParentList.Fields.ContainsField(FieldState.fvalue))
                             {
-                                FieldState.fvalue = item[FieldState.fvalue].ToString();
+                                FieldState.fvalue = Convert.ToString(item[FieldState.fvalue]);
                                 if (WebPart.trace)
                                     WebPart.dmp += "<li>Page Field Value=" + FieldState.fvalue;
                             }
@@ -208,7 +208,7 @@ namespace AEListSearchWebpart
                                         value = value.Substring(0, value.IndexOf('|'));
                                     if (WebPart.trace)
                                         WebPart.dmp += "<li>Page Field Value=" + value;
-                                    WebPart.customCaml = WebPart.customCaml.Replace("[PageFieldValue:" + fvalue + "]", value);
+                                    WebPart.customCaml = WebPart.customCaml.Replace("[PageFieldValue:" + fvalue + "]", System.Security.SecurityElement.Escape(value));
                                 }
                                 else
                                     WebPart.customCaml = WebPart.customCaml.Replace("[PageFieldValue:" + fvalue + "]", "");

@@ -653,7 +653,7 @@ namespace AEListSearchWebpart
 
         private string FolderLink(string name)
         {
-            return pageUrlNoParams + "?" + qsFolderParam + "=" + HttpUtility.UrlPathEncode((string.IsNullOrEmpty(qsFolder) ? "" : qsFolder + "/") + name) + pageParams;
+            return HttpUtility.HtmlAttributeEncode(pageUrlNoParams + "?" + qsFolderParam + "=" + HttpUtility.UrlPathEncode((string.IsNullOrEmpty(qsFolder) ? "" : qsFolder + "/") + name) + pageParams);
         }
 
         // a value without SharePoint's id;# and ;# markup
@@ -708,7 +708,7 @@ namespace AEListSearchWebpart
                     text = url.Substring(comma + 2);
                     url = url.Substring(0, comma);
                 }
-                return "<a href='" + url + "'" + target + ">" + HttpUtility.HtmlEncode(text) + "</a>";
+                return "<a href='" + HttpUtility.HtmlAttributeEncode(url) + "'" + target + ">" + HttpUtility.HtmlEncode(text) + "</a>";
             }
             else
             {
@@ -728,7 +728,7 @@ namespace AEListSearchWebpart
             if ((bool)row["AELSfolder"] && columns[j] == "Name")
                 html = "<a href='" + FolderLink(CleanValue(RowValue(row, columns[j]))) + "'>" + html + "</a>";
             else if ((isDocumentLibrary && columns[j] == "Name") || columns[j] == docLinkColumn)
-                html = "<a href='" + HttpUtility.UrlPathEncode(myWeb.Url + "/" + row["AELSurl"]) + "'" + target + ">" + html + "</a>";
+                html = "<a href='" + HttpUtility.HtmlAttributeEncode(HttpUtility.UrlPathEncode(myWeb.Url + "/" + row["AELSurl"])) + "'" + target + ">" + html + "</a>";
             else if (columns[j] == detailViewColumn && id != "")
             {
                 string page = detailView;

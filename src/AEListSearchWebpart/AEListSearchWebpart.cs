@@ -22,7 +22,7 @@ namespace AEListSearchWebpart
       {
         if (isSPFx)
         {
-          string ifr = System.Web.HttpContext.Current.Request.QueryString["ifr"];
+          string ifr = HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.QueryString["ifr"]);
           writer.Write("<script type='text/javascript'>window.onload=function() {" +
                        "window.parent.document.getElementById('AEWP_" + ifr + "').style.display='none'" +
                        "}</script>");
@@ -91,7 +91,7 @@ namespace AEListSearchWebpart
         {
           foreach (string qs in HttpContext.Current.Request.QueryString)
           {
-            headerText = headerText.Replace("[" + qs + "]", HttpContext.Current.Request.QueryString[qs].ToString());
+            headerText = headerText.Replace("[" + qs + "]", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[qs]));
           }
         }
 
@@ -149,9 +149,9 @@ namespace AEListSearchWebpart
           string[] fBread = filterBreadcrumbs.Split(';');
           for (int i = 0; i < fBread.Length; i++)
           {
-            string val = HttpContext.Current.Request.QueryString[fBread[i]].ToString();
+            string val = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[fBread[i]]);
             if (string.IsNullOrEmpty(val)) continue;
-            if (i > 0) fullPath += "&nbsp;&raquo;&nbsp;";
+            if (fullPath != "") fullPath += "&nbsp;&raquo;&nbsp;";
             fullPath += val;
           }
 
@@ -564,7 +564,7 @@ namespace AEListSearchWebpart
             {
               foreach (string qs in HttpContext.Current.Request.QueryString)
               {
-                mailSubject = mailSubject.Replace("{" + qs + "}", HttpContext.Current.Request.QueryString[qs].ToString());
+                mailSubject = mailSubject.Replace("{" + qs + "}", Uri.EscapeDataString(HttpContext.Current.Request.QueryString[qs]));
               }
             }
 
@@ -617,7 +617,7 @@ namespace AEListSearchWebpart
 
                 foreach (string qs in HttpContext.Current.Request.QueryString)
                 {
-                  formURL += "&" + qs + "=" + HttpContext.Current.Request.QueryString[qs].ToString();
+                  formURL += "&" + HttpUtility.UrlEncode(qs) + "=" + HttpUtility.UrlEncode(HttpContext.Current.Request.QueryString[qs]);
                 }
 
                 string openForm = "onclick=\"javascript:function tdql1()" +
@@ -1163,7 +1163,7 @@ namespace AEListSearchWebpart
       string ih = ""; if (HttpContext.Current.Request.QueryString["ih"] != null)
       {
         ih = HttpContext.Current.Request.QueryString["ih"];
-        cssStyle += " #MyWebpart {height:" + ih + "}";
+        cssStyle += " #MyWebpart {height:" + HttpUtility.HtmlEncode(ih) + "}";
       }
       errorMessages += "<style>" + vA + ".AELSselect {font-size:12px} .AZlink {text-decoration:none !important} .aelsrowmarked {background-color:#cde7f7} .aelsdatebox {width:112px} .AEbutton {color:white;padding:4px;width:75px;text-align:center;font-size:12px;background:#0072c6} " + cssStyle + "</style>";
       writer.Write(errorMessages);
@@ -1183,7 +1183,7 @@ namespace AEListSearchWebpart
 
       if (isSPFx)
       {
-        string ifr = System.Web.HttpContext.Current.Request.QueryString["ifr"];
+        string ifr = HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.QueryString["ifr"]);
         string spJS = "<script type=\"text/javascript\">\n";
         if (!viewRPT && !openDocsInPopup)
         {
@@ -1192,7 +1192,7 @@ namespace AEListSearchWebpart
           {
             // fixed height
             spJS += "var iframe = window.parent.document.getElementById('AEIF_" + ifr + "');\n";
-            spJS += "window.onload=function() {iframe.height='" + ih + "'};\n";
+            spJS += "window.onload=function() {iframe.height='" + HttpUtility.JavaScriptStringEncode(ih) + "'};\n";
           }
           else
           {
@@ -1215,7 +1215,7 @@ namespace AEListSearchWebpart
 
         // fix webpart modal opened from modal
         spJS += "function AELSRefreshCallback3(dialogResult, returnValue) {\n";
-        spJS += "  if (dialogResult == 1 && returnValue != 0) location.href = '" + HttpContext.Current.Request.Url.PathAndQuery + "';\n";
+        spJS += "  if (dialogResult == 1 && returnValue != 0) location.href = '" + HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.Url.PathAndQuery) + "';\n";
         spJS += "};\n";
 
         // fix webpart modal opened from modal - openItem
@@ -1246,7 +1246,7 @@ namespace AEListSearchWebpart
         spJS += "function AELSRefreshCallbackModal(dialogResult, returnValue) {\n";
         string saveURL = SPContext.Current.Web.ServerRelativeUrl;
         if (saveURL == "/") saveURL = "";
-        spJS += "  location.href = '" + saveURL + HttpContext.Current.Request.Url.PathAndQuery + "&ts=' + Date.now();\n";
+        spJS += "  location.href = '" + HttpUtility.JavaScriptStringEncode(saveURL + HttpContext.Current.Request.Url.PathAndQuery) + "&ts=' + Date.now();\n";
         spJS += "};\n";
 
         // fix webpart modal opened from modal - openForm

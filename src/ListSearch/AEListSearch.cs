@@ -40,7 +40,7 @@ namespace AEListSearchWebpart
 		{
 		  LinkButton lk=(LinkButton)sender;
 		  azIndex=lk.ID;
-		  String txT=azIndex;
+		  String txT=HttpUtility.HtmlEncode(azIndex);
 		  if (txT=="[")
 		  {
 			txT=(localeString[1]).Replace(" ","&nbsp;");
@@ -69,7 +69,7 @@ namespace AEListSearchWebpart
 			debugLog+="<li><b>AZClicked</b>:"+azIndex;
 		  }
 
-		  lk.Text="<span class=AESDazcharacter style='"+azStyle+"'"+activeHover+">&nbsp;"+txT+"&nbsp;</span><span style='color:#d0d0d0'>"+azSeparator+"</span>";
+		  lk.Text="<span class=AESDazcharacter style='"+HttpUtility.HtmlAttributeEncode(azStyle)+"'"+activeHover+">&nbsp;"+txT+"&nbsp;</span><span style='color:#d0d0d0'>"+azSeparator+"</span>";
 		}
 
 		private void ViewCombo_SelectedIndexChanged(Object sender, EventArgs e)

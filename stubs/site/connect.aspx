@@ -9,7 +9,7 @@
 <ae:AEListSearch runat="server" ID="g_provider" Title="Departments" ListName="Employees" Template="Title;Department" Options="xmitcolumn=Department" />
 <ae:AEListSearch runat="server" ID="g_consumer" Title="Employees of the department" ListName="Employees" Template="Title;Department" SearchFilter="Department" />
 <WebPartPages:QueryStringFilterWebPart runat="server" ID="g_status" Title="Status filter" QueryStringParameterName="status" FilterName="Status" />
-<ae:AEListSearch runat="server" ID="g_field" Title="Employees by status" ListName="Employees" Template="Title;Status" />
+<ae:AEListSearch runat="server" ID="g_field" Title="Employees by status" ListName="Employees" Template="Title;Status" HeaderText="Status: [status]" />
 <WebPartPages:QueryStringFilterWebPart runat="server" ID="g_active" Title="Active filter" QueryStringParameterName="active" FilterName="Active" />
 <ae:AEListSearch runat="server" ID="g_activity" Title="Employees by activity" ListName="Employees" Template="Title;Active" />
 <WebPartPages:SPWebPartConnection runat="server" ID="c_department" ProviderID="g_provider" ConsumerID="g_consumer" MappedConsumerParameterName="Filter Value {1}" />

@@ -366,7 +366,7 @@ namespace AEListSearchWebpart
         protected bool trace = false;
 
         protected LiteralControl headText = new LiteralControl();
-        protected LiteralControl subheadText = new LiteralControl();
+        protected LiteralControl subheadText;
         LiteralControl findText = new LiteralControl();
         protected string[] columns;
         protected string[] headers;
