@@ -184,7 +184,7 @@ namespace AEListSearchWebpart
 
         private sealed class PageFieldCaml
         {
-            public string fvalue;
+            public string fieldName;
             public string webUrl;
             public string listItemUrl;
             public AEListSearch WebPart;
@@ -201,17 +201,17 @@ namespace AEListSearchWebpart
                             SPListItem item = web.GetListItem(listItemUrl);
                             if (item != null)
                             {
-                                if (item.ParentList.Fields.ContainsField(fvalue) && item[fvalue] != null)
+                                if (item.ParentList.Fields.ContainsField(fieldName) && item[fieldName] != null)
                                 {
-                                    string value = item[fvalue].ToString();
+                                    string value = item[fieldName].ToString();
                                     if (value.Contains('|'))
                                         value = value.Substring(0, value.IndexOf('|'));
                                     if (WebPart.trace)
                                         WebPart.dmp += "<li>Page Field Value=" + value;
-                                    WebPart.customCaml = WebPart.customCaml.Replace("[PageFieldValue:" + fvalue + "]", System.Security.SecurityElement.Escape(value));
+                                    WebPart.customCaml = WebPart.customCaml.Replace("[PageFieldValue:" + fieldName + "]", System.Security.SecurityElement.Escape(value));
                                 }
                                 else
-                                    WebPart.customCaml = WebPart.customCaml.Replace("[PageFieldValue:" + fvalue + "]", "");
+                                    WebPart.customCaml = WebPart.customCaml.Replace("[PageFieldValue:" + fieldName + "]", "");
                             }
                         }
                         catch (Exception ex)

@@ -200,10 +200,10 @@ namespace AEListSearchWebpart
                 {
                     background = HttpContext.Current.Request.QueryString["background"];
                 }
-                string idColumn_value = System.Configuration.ConfigurationSettings.AppSettings["AESD_ID"];
-                if (!string.IsNullOrEmpty(idColumn_value))
+                string idColumnSetting = System.Configuration.ConfigurationSettings.AppSettings["AESD_ID"];
+                if (!string.IsNullOrEmpty(idColumnSetting))
                 {
-                    idColumn = idColumn_value;
+                    idColumn = idColumnSetting;
                 }
                 azSeparator = System.Configuration.ConfigurationSettings.AppSettings["AELS_Separator"];
                 string azStyleHover = System.Configuration.ConfigurationSettings.AppSettings["AELS_AZstyleHover"];
@@ -841,9 +841,9 @@ namespace AEListSearchWebpart
                         }
                         case "postfilter":
                         {
-                            string[] tf = (setting).Split(';');
+                            string[] postFilters = (setting).Split(';');
                             bool postFilterNegateValue;
-                            foreach (string eachfilter in tf)
+                            foreach (string eachfilter in postFilters)
                             {
                                 postFilterNegateValue = false;
                                 string postFilterColumn = eachfilter;
@@ -1754,23 +1754,23 @@ namespace AEListSearchWebpart
                 {
                     if (styles[j].Contains("::"))
                     {
-                        int pjmj = styles[j].IndexOf("::");
-                        styles[j] = styles[j].Substring(pjmj + 2);
+                        int stylePos = styles[j].IndexOf("::");
+                        styles[j] = styles[j].Substring(stylePos + 2);
                         styles[j] = styles[j].Replace(",", ";");
                         fstyles[j] = styles[j];
-                        columns[j] = columns[j].Substring(0, pjmj);
-                        headers[j] = headers[j].Substring(0, pjmj);
-                        formats[j] = formats[j].Substring(0, pjmj);
+                        columns[j] = columns[j].Substring(0, stylePos);
+                        headers[j] = headers[j].Substring(0, stylePos);
+                        formats[j] = formats[j].Substring(0, stylePos);
                         fstylesProvided = true;
                     }
                     else if (styles[j].Contains(":") && !styles[j].Contains(":\\\\") && !styles[j].Contains("://"))
                     {
-                        int pjm = styles[j].IndexOf(":");
-                        styles[j] = styles[j].Substring(pjm + 1);
+                        int stylePos = styles[j].IndexOf(":");
+                        styles[j] = styles[j].Substring(stylePos + 1);
                         styles[j] = styles[j].Replace(",", ";");
                         fstyles[j] = "";
-                        columns[j] = columns[j].Substring(0, pjm);
-                        headers[j] = headers[j].Substring(0, pjm);
+                        columns[j] = columns[j].Substring(0, stylePos);
+                        headers[j] = headers[j].Substring(0, stylePos);
                     }
                     else
                     {
@@ -1787,8 +1787,8 @@ namespace AEListSearchWebpart
                     columns[j] = columns[j].Replace("~", ":");
                     if (headers[j].Contains("~"))
                     {
-                        int posXXX = headers[j].IndexOf("~");
-                        headers[j] = headers[j].Substring(posXXX + 1);
+                        int suffixPos = headers[j].IndexOf("~");
+                        headers[j] = headers[j].Substring(suffixPos + 1);
                     }
                     if (columns[j].StartsWith("!"))
                     {
@@ -1811,33 +1811,33 @@ namespace AEListSearchWebpart
                     persons[j] = "";
                     if (columns[j].ToLower().EndsWith("/person"))
                     {
-                        int posXXX = columns[j].IndexOf("/person");
-                        formats[j] = columns[j].Substring(posXXX);
-                        columns[j] = columns[j].Substring(0, posXXX);
-                        headers[j] = columns[j].Substring(0, posXXX);
+                        int suffixPos = columns[j].IndexOf("/person");
+                        formats[j] = columns[j].Substring(suffixPos);
+                        columns[j] = columns[j].Substring(0, suffixPos);
+                        headers[j] = columns[j].Substring(0, suffixPos);
                         persons[j] = "1";
                     }
                     if (columns[j].ToLower().EndsWith("/mysite"))
                     {
-                        int posXXX = columns[j].IndexOf("/mysite");
-                        formats[j] = columns[j].Substring(posXXX);
-                        columns[j] = columns[j].Substring(0, posXXX);
-                        headers[j] = columns[j].Substring(0, posXXX);
+                        int suffixPos = columns[j].IndexOf("/mysite");
+                        formats[j] = columns[j].Substring(suffixPos);
+                        columns[j] = columns[j].Substring(0, suffixPos);
+                        headers[j] = columns[j].Substring(0, suffixPos);
                         persons[j] = "2";
                     }
                     if (columns[j].Contains("/icon="))
                     {
-                        int posXXX = columns[j].IndexOf("/icon=");
-                        formats[j] = columns[j].Substring(posXXX);
-                        columns[j] = columns[j].Substring(0, posXXX);
-                        headers[j] = columns[j].Substring(0, posXXX);
+                        int suffixPos = columns[j].IndexOf("/icon=");
+                        formats[j] = columns[j].Substring(suffixPos);
+                        columns[j] = columns[j].Substring(0, suffixPos);
+                        headers[j] = columns[j].Substring(0, suffixPos);
                     }
                     if (columns[j].EndsWith("/linefeed"))
                     {
-                        int posXXX = columns[j].IndexOf("/linefeed");
-                        formats[j] = columns[j].Substring(posXXX);
-                        columns[j] = columns[j].Substring(0, posXXX);
-                        headers[j] = columns[j].Substring(0, posXXX);
+                        int suffixPos = columns[j].IndexOf("/linefeed");
+                        formats[j] = columns[j].Substring(suffixPos);
+                        columns[j] = columns[j].Substring(0, suffixPos);
+                        headers[j] = columns[j].Substring(0, suffixPos);
                     }
                     if (columns[j].EndsWith("/editors"))
                     {
@@ -2090,12 +2090,12 @@ namespace AEListSearchWebpart
                             onmouseoverStyle = " onmouseover=\"this.style.background='" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(azStyleHover)) +
                                                "';\" onmouseout=\"this.style.background='" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(mouseoutColor)) + "'\"";
                             string activeColor = "#FF8A00";
-                            string[] pi = azStyleActive.Split(';');
-                            for (int i = 0; i < pi.Length; i++)
+                            string[] activeStyles = azStyleActive.Split(';');
+                            for (int i = 0; i < activeStyles.Length; i++)
                             {
-                                if (pi[i].StartsWith("background-color:"))
+                                if (activeStyles[i].StartsWith("background-color:"))
                                 {
-                                    activeColor = pi[i].Substring(17);
+                                    activeColor = activeStyles[i].Substring(17);
                                 }
                             }
                             activeHover = " onmouseover=\"this.style.background='" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(azStyleHover)) +
@@ -2164,26 +2164,26 @@ namespace AEListSearchWebpart
                         viewComboLabel = viewName.Substring(pipePos + 1);
                         viewName = viewName.Substring(0, pipePos);
                     }
-                    Vnames = viewName.Split(';');
-                    hasViewCombo = Vnames.Length > 1;
+                    viewNames = viewName.Split(';');
+                    hasViewCombo = viewNames.Length > 1;
                     if (hasViewCombo)
                     {
                         hasViewTabs = viewComboLabel == "tabs";
                         if (hasViewTabs)
                         {
                             hasViewCombo = false;
-                            for (int t = 0; t <= Vnames.Length - 1; t++)
+                            for (int t = 0; t <= viewNames.Length - 1; t++)
                             {
-                                string vIcon = Vnames[t];
-                                int vfp = Vnames[t].IndexOf('|');
+                                string vIcon = viewNames[t];
+                                int vfp = viewNames[t].IndexOf('|');
                                 if (vfp > 0)
                                 {
-                                    Vnames[t] = vIcon.Substring(0, vfp);
+                                    viewNames[t] = vIcon.Substring(0, vfp);
                                     vIcon = vIcon.Substring(vfp + 1);
                                 }
                                 else vIcon = HttpUtility.HtmlEncode(vIcon);
-                                string btnView = " ONCLICK=\"javascript:__doPostBack('" + this.ID + "', 'AELSTab_" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(Vnames[t])) + "');javascript:return false;\"";
-                                viewTabs = viewTabs + "<td id='AELStab" + this.ID + "_" + HttpUtility.HtmlAttributeEncode(Vnames[t].Replace(" ", "").Replace(".", "").Replace(":", "_")) + "' title='select View..' class=AELSTab style='" + tabCss + "'" + btnView + ">" + vIcon + "</td>";
+                                string btnView = " ONCLICK=\"javascript:__doPostBack('" + this.ID + "', 'AELSTab_" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(viewNames[t])) + "');javascript:return false;\"";
+                                viewTabs = viewTabs + "<td id='AELStab" + this.ID + "_" + HttpUtility.HtmlAttributeEncode(viewNames[t].Replace(" ", "").Replace(".", "").Replace(":", "_")) + "' title='select View..' class=AELSTab style='" + tabCss + "'" + btnView + ">" + vIcon + "</td>";
                             }
                         }
                     }
@@ -2288,9 +2288,9 @@ namespace AEListSearchWebpart
                         this.Controls.Add(viewNameLabel);
                         ViewCombo = new DropDownList();
                         ViewCombo.ID = "AELSviewcombo";
-                        for (int t = 0; t <= Vnames.Length - 1; t++)
+                        for (int t = 0; t <= viewNames.Length - 1; t++)
                         {
-                            ViewCombo.Items.Add(new ListItem(Vnames[t], Vnames[t]));
+                            ViewCombo.Items.Add(new ListItem(viewNames[t], viewNames[t]));
                         }
                         ViewCombo.AutoPostBack = true;
                         ViewCombo.SelectedIndexChanged += new EventHandler(ViewCombo_SelectedIndexChanged);
@@ -2488,9 +2488,9 @@ namespace AEListSearchWebpart
                                 }
                                 if (eachFilter.Contains("/default="))
                                 {
-                                    int dpos = eachFilter.IndexOf("/default=");
-                                    filterDefault[j] = eachFilter.Substring(dpos + 9);
-                                    eachFilter = eachFilter.Substring(0, dpos);
+                                    int defaultPos = eachFilter.IndexOf("/default=");
+                                    filterDefault[j] = eachFilter.Substring(defaultPos + 9);
+                                    eachFilter = eachFilter.Substring(0, defaultPos);
                                 }
                                 if (eachFilter.Contains("/date"))
                                 {
@@ -2499,9 +2499,9 @@ namespace AEListSearchWebpart
                                 }
                                 if (eachFilter.Contains("/empty="))
                                 {
-                                    int dpose = eachFilter.IndexOf("/empty=");
-                                    comboEmptyValue[j] =  " "+ eachFilter.Substring(dpose+7);
-                                    eachFilter = eachFilter.Substring(0, dpose);
+                                    int emptyPos = eachFilter.IndexOf("/empty=");
+                                    comboEmptyValue[j] =  " "+ eachFilter.Substring(emptyPos+7);
+                                    eachFilter = eachFilter.Substring(0, emptyPos);
                                 }
                                 string filterColumn = "";
                                 if (eachFilter.Contains(":") && !eachFilter.Contains("[PageFieldValue:") && !eachFilter.StartsWith("^"))
@@ -2643,8 +2643,8 @@ namespace AEListSearchWebpart
                                         else
                                         {
                                             if (comboSelects.Contains("|")) {
-                                                int pipePos52 = comboSelects.IndexOf("|");
-                                                comboSelects = comboSelects.Substring(0, pipePos52);
+                                                int pipePos = comboSelects.IndexOf("|");
+                                                comboSelects = comboSelects.Substring(0, pipePos);
                                             }
                                             if (!string.IsNullOrEmpty(selectLanguage))
                                             {
@@ -2658,10 +2658,10 @@ namespace AEListSearchWebpart
                                             }
                                             if (File.Exists(fname))
                                             {
-                                                StreamReader reader2 = new StreamReader(fname);
-                                                while (reader2.Peek() >= 0)
+                                                StreamReader reader = new StreamReader(fname);
+                                                while (reader.Peek() >= 0)
                                                 {
-                                                    string readRow = reader2.ReadLine();
+                                                    string readRow = reader.ReadLine();
                                                     if (trace)
                                                     {
                                                         debugLog = debugLog + "<br>- " + readRow;
@@ -2672,7 +2672,7 @@ namespace AEListSearchWebpart
                                                     }
                                                     parameter = parameter + readRow;
                                                 }
-                                                reader2.Close();
+                                                reader.Close();
                                             }
                                         }
                                     }
@@ -2685,9 +2685,9 @@ namespace AEListSearchWebpart
                                 bool eqSign = false;
                                 if (hLabel.Contains("|"))
                                 {
-                                    int poshl = hLabel.IndexOf("|");
-                                    eachFilter = hLabel.Substring(0, poshl);
-                                    hLabel = hLabel.Substring(poshl + 1);
+                                    int pipePos = hLabel.IndexOf("|");
+                                    eachFilter = hLabel.Substring(0, pipePos);
+                                    hLabel = hLabel.Substring(pipePos + 1);
                                     eqSign = true;
                                 }
                                 sFilter[j] = eachFilter;
@@ -2816,14 +2816,14 @@ namespace AEListSearchWebpart
                                             {
                                                 sepChar = '|';
                                             }
-                                            string[] inams = parameter.Split(sepChar);
+                                            string[] includeNames = parameter.Split(sepChar);
                                             if (hasPresetIncludes && !comboNoBlank[j])
                                             {
                                                 ((ArrayList)comboValues[j]).Add(comboEmptyValue[j]);
                                             }
-                                            for (int l = 0; l < inams.Length; l++)
+                                            for (int l = 0; l < includeNames.Length; l++)
                                             {
-                                                ((ArrayList)comboValues[j]).Add(inams[l]);
+                                                ((ArrayList)comboValues[j]).Add(includeNames[l]);
                                             }
                                     }
                                 }
@@ -3011,10 +3011,10 @@ namespace AEListSearchWebpart
                                         DateRangeCombo[j].AutoPostBack = false;
                                         this.Controls.Add(DateRangeCombo[j]);
                                         if (customDatePicker) {
-                                            string imgSrc = SPContext.Current.Web.Url + "/_layouts/AEListSearchWebpart/AEFilter.aspx?drinstance=" + j;
-                                            string javaScript2 = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + imgSrc +
+                                            string dialogUrl = SPContext.Current.Web.Url + "/_layouts/AEListSearchWebpart/AEFilter.aspx?drinstance=" + j;
+                                            string openDialog = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dialogUrl +
                                                 "', width:250, height:300, title:'Custom Date Range', dialogReturnValueCallback:AELSRefreshCallback})}tdql1();\" href='#'";
-                                            this.Controls.Add(new LiteralControl("&nbsp;<img src='/_layouts/images/calendar.gif' " + javaScript2 + " title='Custom Date Range' style='cursor:pointer;vertical-align:sub' />"));
+                                            this.Controls.Add(new LiteralControl("&nbsp;<img src='/_layouts/images/calendar.gif' " + openDialog + " title='Custom Date Range' style='cursor:pointer;vertical-align:sub' />"));
                                             if (isRefresh && !Page.IsPostBack)  // SP Filter Page Reload
                                             {
                                                 string sessionID = "AEFIdaterange_" + j + "_" + SPContext.Current.Web.CurrentUser.ID;
@@ -3130,7 +3130,7 @@ namespace AEListSearchWebpart
                         try {
                             if ((columnFilter > 0) && (sFilter.Length % columnFilter != 0))
                             {    // Fill cells of non empty rows
-                                for (int check_j = sFilter.Length % columnFilter; check_j < columnFilter; check_j++)
+                                for (int cell = sFilter.Length % columnFilter; cell < columnFilter; cell++)
                                 {
                                     this.Controls.Add(new LiteralControl("<td>&nbsp;</td><td>&nbsp;</td>"));
                                 }
@@ -3162,19 +3162,19 @@ namespace AEListSearchWebpart
                                         {
 
                                             this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
-                                            bool locale_img = localeString[0].EndsWith(".jpg") || localeString[0].EndsWith(".gif") || localeString[0].EndsWith(".png") || localeString[0].Contains("{fa-");
+                                            bool searchButtonIsImage = localeString[0].EndsWith(".jpg") || localeString[0].EndsWith(".gif") || localeString[0].EndsWith(".png") || localeString[0].Contains("{fa-");
                                             bool appPageMode = (SPContext.Current.FormContext.FormMode == SPControlMode.Edit);
-                                            if (locale_img)
+                                            if (searchButtonIsImage)
                                             {
                                                 LinkButton btnFilterButton = new LinkButton();
                                                 btnFilterButton.ID = "FilterButton";
                                                 string locStr = localeString[0];
                                                 if (locStr.StartsWith("{fa-"))
                                                 {
-                                                    int lposf = locStr.IndexOf("}");
-                                                    if (lposf > 0)
+                                                    int bracePos = locStr.IndexOf("}");
+                                                    if (bracePos > 0)
                                                     {
-                                                        locStr = "<i style='" + fontAwesomeStyle + "' class='fa fa-filter' aria-hidden='true'></i>" + locStr.Substring(lposf + 1);
+                                                        locStr = "<i style='" + fontAwesomeStyle + "' class='fa fa-filter' aria-hidden='true'></i>" + locStr.Substring(bracePos + 1);
                                                     }
                                                 }
                                                 btnFilterButton.Text = " " + locStr + " ";
@@ -3280,30 +3280,30 @@ namespace AEListSearchWebpart
                 }
                 if (!string.IsNullOrEmpty(sortButtonOption))
                 {
-                    string[] sbp = sortButtonOption.Split(';');
-                    sortButtonColumn = sbp[1];
+                    string[] sortButtonParts = sortButtonOption.Split(';');
+                    sortButtonColumn = sortButtonParts[1];
                     sortButton.ID = this.ID + "SortButton";
-                    sortButton.Text = "<img src='" + iconPath + "/Sort.gif' border=0 alt='sort..' title='sort..' style='vertical-align:bottom' /> " + sbp[0];
+                    sortButton.Text = "<img src='" + iconPath + "/Sort.gif' border=0 alt='sort..' title='sort..' style='vertical-align:bottom' /> " + sortButtonParts[0];
                     sortButton.Click += new EventHandler(Sortby_Click);
                     this.Controls.Add(sortButton);
                 }
                 if (!string.IsNullOrEmpty(sortButton2Option))
                 {
-                    string[] sbp = sortButton2Option.Split(';');
-                    sortButtonColumn2 = sbp[1];
+                    string[] sortButtonParts = sortButton2Option.Split(';');
+                    sortButtonColumn2 = sortButtonParts[1];
                     sortButton2.ID = this.ID + "SortButton2";
-                    sortButton2.Text = "<img src='" + iconPath + "/SortAZ.gif' border=0 alt='sort..' title='sort..' style='margin-left:8px;vertical-align:bottom' /> " + sbp[0];
+                    sortButton2.Text = "<img src='" + iconPath + "/SortAZ.gif' border=0 alt='sort..' title='sort..' style='margin-left:8px;vertical-align:bottom' /> " + sortButtonParts[0];
                     sortButton2.Click += new EventHandler(Sortby2_Click);
                     this.Controls.Add(sortButton2);
                 }
                 if (HttpContext.Current.Request.QueryString["style"] != null)
                 {
-                    string Sty2 = HttpContext.Current.Request.QueryString["style"];
+                    string gridStyle = HttpContext.Current.Request.QueryString["style"];
                     int num;
-                    if (int.TryParse(Sty2, out num))
+                    if (int.TryParse(gridStyle, out num))
                         gridCSS = (Styles)num;
                     else
-                        gridCSS = (Styles)Enum.Parse(typeof(Styles), Sty2);
+                        gridCSS = (Styles)Enum.Parse(typeof(Styles), gridStyle);
                 }
                 if (gridCSS == Styles.Cards)
                 {
@@ -3410,38 +3410,38 @@ namespace AEListSearchWebpart
                                         }
                                 }
                                 grid.PagerSettings.PageButtonCount = pageButtonCount;
-                                string[] bg = pagerButtons.Split(';');
-                                if (bg[0].EndsWith(".gif"))
+                                string[] pagerButtonTexts = pagerButtons.Split(';');
+                                if (pagerButtonTexts[0].EndsWith(".gif"))
                                 {
-                                    grid.PagerSettings.FirstPageText = "<img src='" + iconPath + "/" + bg[0] + "' border=0>";
+                                    grid.PagerSettings.FirstPageText = "<img src='" + iconPath + "/" + pagerButtonTexts[0] + "' border=0>";
                                 }
                                 else
                                 {
-                                    grid.PagerSettings.FirstPageText = bg[0];
+                                    grid.PagerSettings.FirstPageText = pagerButtonTexts[0];
                                 }
-                                if (bg[1].EndsWith(".gif"))
+                                if (pagerButtonTexts[1].EndsWith(".gif"))
                                 {
-                                    grid.PagerSettings.PreviousPageText = "<img src='" + iconPath + "/" + bg[1] + "' border=0>";
-                                }
-                                else
-                                {
-                                    grid.PagerSettings.PreviousPageText = bg[1];
-                                }
-                                if (bg[2].EndsWith(".gif"))
-                                {
-                                    grid.PagerSettings.NextPageText = "<img src='" + iconPath + "/" + bg[2] + "' border=0>";
+                                    grid.PagerSettings.PreviousPageText = "<img src='" + iconPath + "/" + pagerButtonTexts[1] + "' border=0>";
                                 }
                                 else
                                 {
-                                    grid.PagerSettings.NextPageText = bg[2];
+                                    grid.PagerSettings.PreviousPageText = pagerButtonTexts[1];
                                 }
-                                if (bg[3].EndsWith(".gif"))
+                                if (pagerButtonTexts[2].EndsWith(".gif"))
                                 {
-                                    grid.PagerSettings.LastPageText = "<img src='" + iconPath + "/" + bg[3] + "' border=0>";
+                                    grid.PagerSettings.NextPageText = "<img src='" + iconPath + "/" + pagerButtonTexts[2] + "' border=0>";
                                 }
                                 else
                                 {
-                                    grid.PagerSettings.LastPageText = bg[3];
+                                    grid.PagerSettings.NextPageText = pagerButtonTexts[2];
+                                }
+                                if (pagerButtonTexts[3].EndsWith(".gif"))
+                                {
+                                    grid.PagerSettings.LastPageText = "<img src='" + iconPath + "/" + pagerButtonTexts[3] + "' border=0>";
+                                }
+                                else
+                                {
+                                    grid.PagerSettings.LastPageText = pagerButtonTexts[3];
                                 }
                             }
                             grid.PageIndexChanging += new GridViewPageEventHandler(gv_PageIndexChanging);
@@ -3533,20 +3533,20 @@ namespace AEListSearchWebpart
                 }
                 if (Page.IsPostBack)
                 {
-                    string posttarget2 = HttpContext.Current.Request["__EVENTTARGET"];
-                    string postargu = HttpContext.Current.Request["__EVENTARGUMENT"];
+                    string postTarget = HttpContext.Current.Request["__EVENTTARGET"];
+                    string postArgument = HttpContext.Current.Request["__EVENTARGUMENT"];
                     if (trace)
                     {
-                        debugLog = debugLog + "<li>EventTar=" + posttarget2 + "|" + postargu + "|" + ViewState["AELScursel"];  
+                        debugLog = debugLog + "<li>EventTar=" + postTarget + "|" + postArgument + "|" + ViewState["AELScursel"];  
                     }
-                    if (!string.IsNullOrEmpty(posttarget2) && (posttarget2.Contains(this.ID)))
+                    if (!string.IsNullOrEmpty(postTarget) && (postTarget.Contains(this.ID)))
                     {
                         if (trace)
                         {
                             debugLog = debugLog + "<br>local postback";
                         }
                     }
-                    else if( (!showAll) && (!string.IsNullOrEmpty(posttarget2)))
+                    else if( (!showAll) && (!string.IsNullOrEmpty(postTarget)))
                     {
                         if (trace)
                         {
@@ -3558,14 +3558,14 @@ namespace AEListSearchWebpart
                         }
                         connPostback = true;   
                     }
-                    if (!string.IsNullOrEmpty(postargu) && (postargu.StartsWith(webPartID)))
+                    if (!string.IsNullOrEmpty(postArgument) && (postArgument.StartsWith(webPartID)))
                     {
-                        string element = posttarget2.Substring(85);
+                        string element = postTarget.Substring(85);
                         if (trace)
                         {
                             debugLog = debugLog + "<br>..updating:" + element;  
                         }
-                        string valueToBeSaved = postargu.Substring(webPartID.Length);
+                        string valueToBeSaved = postArgument.Substring(webPartID.Length);
                         valueToBeSaved = valueToBeSaved.Replace("\r\n", "´").Replace("\n", "´");
                         if (element == "Template")
                         {
@@ -3577,9 +3577,9 @@ namespace AEListSearchWebpart
                             debugLog = debugLog + "<li>Page URL=" + this.Page.Request.Url.ToString();
                         }
                     }
-                    else if (!String.IsNullOrEmpty(HttpContext.Current.Request["__EVENTARGUMENT"]) && postargu.StartsWith("AELSSelect_"))
+                    else if (!String.IsNullOrEmpty(HttpContext.Current.Request["__EVENTARGUMENT"]) && postArgument.StartsWith("AELSSelect_"))
                     {
-                        selectedRow = postargu.Substring(11);
+                        selectedRow = postArgument.Substring(11);
                         ViewState["AELScursel"] = selectedRow;
                         if (!string.IsNullOrEmpty(xmitColumn))
                         {

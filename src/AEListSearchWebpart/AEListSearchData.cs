@@ -76,10 +76,10 @@ namespace AEListSearchWebpart
                 string postArg = HttpContext.Current.Request["__EVENTARGUMENT"];
                 if (Page.IsPostBack && postArg != null && postArg.StartsWith("AELSTab_") && HttpContext.Current.Request["__EVENTTARGET"] == ID)
                     selViewName = postArg.Substring(8);
-                else if (!Page.IsPostBack && Vnames != null && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["tabview"]))
+                else if (!Page.IsPostBack && viewNames != null && !string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["tabview"]))
                     selViewName = HttpContext.Current.Request.QueryString["tabview"];
-                else if (!Page.IsPostBack && Vnames != null)
-                    selViewName = string.IsNullOrEmpty(defaultViewName) ? Vnames[0] : defaultViewName;
+                else if (!Page.IsPostBack && viewNames != null)
+                    selViewName = string.IsNullOrEmpty(defaultViewName) ? viewNames[0] : defaultViewName;
                 else if (hasViewCombo && !viewChanged)
                     selViewName = ViewCombo.SelectedValue;
                 else if (!viewChanged && ViewState["AELSview"] != null)
@@ -102,13 +102,13 @@ namespace AEListSearchWebpart
                     {
                         int pfp = customCaml.IndexOf("[PageFieldValue:");
                         PageFieldCaml pageField = new PageFieldCaml();
-                        pageField.fvalue = customCaml.Substring(pfp + 16, customCaml.IndexOf("]", pfp) - pfp - 16);
+                        pageField.fieldName = customCaml.Substring(pfp + 16, customCaml.IndexOf("]", pfp) - pfp - 16);
                         pageField.webUrl = SPContext.Current.Web.Url;
                         pageField.listItemUrl = HttpContext.Current.Request.Url.AbsolutePath;
                         pageField.WebPart = this;
                         SPSecurity.RunWithElevatedPrivileges(pageField.ApplyPageFieldToCaml);
-                        if (customCaml.Contains("[PageFieldValue:" + pageField.fvalue + "]"))
-                            customCaml = customCaml.Replace("[PageFieldValue:" + pageField.fvalue + "]", "");
+                        if (customCaml.Contains("[PageFieldValue:" + pageField.fieldName + "]"))
+                            customCaml = customCaml.Replace("[PageFieldValue:" + pageField.fieldName + "]", "");
                     }
                     string customWhere = CamlElement(customCaml, "Where");
                     conditions.Add(customWhere == null ? customCaml : customWhere);

@@ -30,9 +30,9 @@ namespace AEListSearchWebpart
 		  }
 		  for (int ind=0;ind<rCount;ind++)
 		  {
-			string txT=grid.Rows[ind].Cells[cCount-2].Text;
-			decimal  cT=Convert.ToDecimal(txT,System.Globalization.CultureInfo.InvariantCulture);
-			grid.Rows[ind].Cells[cCount-2].Text=String.Format("{0:" + avgFormat + "}",cT/columnAverage);
+			string cellText=grid.Rows[ind].Cells[cCount-2].Text;
+			decimal  cellValue=Convert.ToDecimal(cellText,System.Globalization.CultureInfo.InvariantCulture);
+			grid.Rows[ind].Cells[cCount-2].Text=String.Format("{0:" + avgFormat + "}",cellValue/columnAverage);
 		  }
 		}
 
@@ -40,14 +40,14 @@ namespace AEListSearchWebpart
 		{
 		  LinkButton lk=(LinkButton)sender;
 		  azIndex=lk.ID;
-		  String txT=HttpUtility.HtmlEncode(azIndex);
-		  if (txT=="[")
+		  String buttonText=HttpUtility.HtmlEncode(azIndex);
+		  if (buttonText=="[")
 		  {
-			txT=(localeString[1]).Replace(" ","&nbsp;");
+			buttonText=(localeString[1]).Replace(" ","&nbsp;");
 		  }
-		  if (txT=="]")
+		  if (buttonText=="]")
 		  {
-			txT=azClear;
+			buttonText=azClear;
 		  }
 		  azActive=azIndex;
 		  if (trace==true)
@@ -69,7 +69,7 @@ namespace AEListSearchWebpart
 			debugLog+="<li><b>AZClicked</b>:"+azIndex;
 		  }
 
-		  lk.Text="<span class=AESDazcharacter style='"+HttpUtility.HtmlAttributeEncode(azStyle)+"'"+activeHover+">&nbsp;"+txT+"&nbsp;</span><span style='color:#d0d0d0'>"+azSeparator+"</span>";
+		  lk.Text="<span class=AESDazcharacter style='"+HttpUtility.HtmlAttributeEncode(azStyle)+"'"+activeHover+">&nbsp;"+buttonText+"&nbsp;</span><span style='color:#d0d0d0'>"+azSeparator+"</span>";
 		}
 
 		private void ViewCombo_SelectedIndexChanged(Object sender, EventArgs e)

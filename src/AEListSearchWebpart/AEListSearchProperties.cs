@@ -421,7 +421,7 @@ namespace AEListSearchWebpart
         protected int listType = 0;
         protected bool hasViewCombo;
         protected DropDownList ViewCombo = new DropDownList();
-        protected string[] Vnames;
+        protected string[] viewNames;
         protected bool viewChanged = false;
         protected bool disableWhenEditing = false;
         protected int columnCount = 0;
@@ -687,12 +687,12 @@ namespace AEListSearchWebpart
         protected void Sortby_Click(Object sender, System.EventArgs e)
         {
             if (trace) debugLog += "<li><b>SortButtonClick</b>";
-            string compareOp = "asc";
+            string previousSortDir = "asc";
             if (this.ViewState["SortDirection"] != null)
             {
-                compareOp = this.ViewState["SortDirection"].ToString();
+                previousSortDir = this.ViewState["SortDirection"].ToString();
             }
-            string dir = (compareOp == "asc") ? "desc" : "asc";
+            string dir = (previousSortDir == "asc") ? "desc" : "asc";
             this.ViewState["SortDirection"] = dir;
             if (trace) debugLog += "<li>" + dir;
             sortByButton = sortButtonColumn;
@@ -702,12 +702,12 @@ namespace AEListSearchWebpart
         protected void Sortby2_Click(Object sender, System.EventArgs e)
         {
             if (trace) debugLog += "<li><b>SortButtonClick</b>";
-            string compareOp = "asc";
+            string previousSortDir = "asc";
             if (this.ViewState["SortDirection"] != null)
             {
-                compareOp = this.ViewState["SortDirection"].ToString();
+                previousSortDir = this.ViewState["SortDirection"].ToString();
             }
-            string dir = (compareOp == "asc") ? "desc" : "asc";
+            string dir = (previousSortDir == "asc") ? "desc" : "asc";
             this.ViewState["SortDirection"] = dir;
             if (trace) debugLog += "<li>" + dir;
             sortByButton = sortButtonColumn2;
@@ -725,15 +725,15 @@ namespace AEListSearchWebpart
                 {
                     previousSortExp = this.ViewState["SortExpression"].ToString();
                 }
-                string compareOp = "asc";
+                string previousSortDir = "asc";
                 if (this.ViewState["SortDirection"] != null)
                 {
-                    compareOp = this.ViewState["SortDirection"].ToString();
+                    previousSortDir = this.ViewState["SortDirection"].ToString();
                 }
                 string newSortDir = "asc";
                 if (e.SortExpression == previousSortExp)
                 {
-                    newSortDir = (compareOp == "asc") ? "desc" : "asc";
+                    newSortDir = (previousSortDir == "asc") ? "desc" : "asc";
                 }
                 if (trace) debugLog += "/" + newSortDir;
                 this.ViewState["SortExpression"] = e.SortExpression;

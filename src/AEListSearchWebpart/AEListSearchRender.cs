@@ -968,9 +968,9 @@ namespace AEListSearchWebpart
         {
           if (javaScript.EndsWith(".js"))
           {
-            string rrURL = SPContext.Current.Site.RootWeb.ServerRelativeUrl;
-            if (!rrURL.EndsWith("/")) rrURL += "/";
-            writer.WriteLine("<script type='text/javascript' src='" + rrURL + javaScript + "'></script>");
+            string rootWebUrl = SPContext.Current.Site.RootWeb.ServerRelativeUrl;
+            if (!rootWebUrl.EndsWith("/")) rootWebUrl += "/";
+            writer.WriteLine("<script type='text/javascript' src='" + rootWebUrl + javaScript + "'></script>");
           }
           else
           {
@@ -983,22 +983,22 @@ namespace AEListSearchWebpart
         // autocomplete
         if (autoComplete)
         {
-          string rolyList = "<script type='text/javascript' src='//ajax.googleapis.com/ajax/libs/jquery/1.11.3/jquery.min.js'></script>\n";
-          rolyList += "<script type='text/javascript' src='" + iconPath + "/jquery.SPServices.js'></script>\n";
-          rolyList += "<script type='text/javascript'>\n";
-          rolyList += "$(document).ready(function () {";
-          rolyList += "$().SPServices.SPAutocomplete({\n";
-          rolyList += "async: true,";
-          rolyList += "sourceList: '{" + listGuid + "}',";
-          rolyList += "sourceColumn: '" + autoFilterSource + "',";
-          rolyList += "columnName: '" + autoFilter + "',";
-          rolyList += "ignoreCase: true,";
-          rolyList += "numChars: 2,";
-          rolyList += "filterType: 'Contains',";
-          rolyList += "debug: true,";
-          rolyList += "slideDownSpeed: 'fast'});});\n";
-          rolyList += "</script>";
-          writer.WriteLine(rolyList);
+          string autoCompleteJS = "<script type='text/javascript' src='//ajax.googleapis.com/ajax/libs/jquery/1.11.3/jquery.min.js'></script>\n";
+          autoCompleteJS += "<script type='text/javascript' src='" + iconPath + "/jquery.SPServices.js'></script>\n";
+          autoCompleteJS += "<script type='text/javascript'>\n";
+          autoCompleteJS += "$(document).ready(function () {";
+          autoCompleteJS += "$().SPServices.SPAutocomplete({\n";
+          autoCompleteJS += "async: true,";
+          autoCompleteJS += "sourceList: '{" + listGuid + "}',";
+          autoCompleteJS += "sourceColumn: '" + autoFilterSource + "',";
+          autoCompleteJS += "columnName: '" + autoFilter + "',";
+          autoCompleteJS += "ignoreCase: true,";
+          autoCompleteJS += "numChars: 2,";
+          autoCompleteJS += "filterType: 'Contains',";
+          autoCompleteJS += "debug: true,";
+          autoCompleteJS += "slideDownSpeed: 'fast'});});\n";
+          autoCompleteJS += "</script>";
+          writer.WriteLine(autoCompleteJS);
         }
 
         if (pageReload > 0)
