@@ -1233,7 +1233,7 @@ namespace AEListSearchWebpart
                         case "mailgroup":
                         {
                             SPGroup mGroup = SPContext.Current.Web.SiteGroups[setting];
-                            isMailMember = SPContext.Current.Web.IsCurrentUserMemberOfGroup(((SPMember)mGroup).ID);
+                            isMailMember = SPContext.Current.Web.IsCurrentUserMemberOfGroup(mGroup.ID);
                             if (trace)
                             {
                                 debugLog = debugLog + "<li>IsMember=" + isMailMember;
@@ -1403,7 +1403,7 @@ namespace AEListSearchWebpart
                     try
                     {
                         SPGroup mGroup = SPContext.Current.Web.SiteGroups[audiences];
-                        bool audienceIsGroupMember = SPContext.Current.Web.IsCurrentUserMemberOfGroup(((SPMember)mGroup).ID);
+                        bool audienceIsGroupMember = SPContext.Current.Web.IsCurrentUserMemberOfGroup(mGroup.ID);
                         if (trace)
                         {
                             debugLog = debugLog + "<li>Audience=" + audienceIsGroupMember;
@@ -1424,7 +1424,7 @@ namespace AEListSearchWebpart
                     try
                     {
                         SPGroup dGroup = SPContext.Current.Web.SiteGroups[dialogGroup];
-                        dialogIsGroupMember = SPContext.Current.Web.IsCurrentUserMemberOfGroup(((SPMember)dGroup).ID);
+                        dialogIsGroupMember = SPContext.Current.Web.IsCurrentUserMemberOfGroup(dGroup.ID);
                         if (trace)
                         {
                             debugLog = debugLog + "<li>IsDialogEditor=" + dialogIsGroupMember;

@@ -26,8 +26,7 @@ namespace AEListSearchWebpart
                 debugLog += "<li>Field Connection value received=" + myConnField + "|" + myConnFieldReceived;
             if (focusTextbox > -1)
                 tbox[focusTextbox].Focus();
-            ListSearchInstanceCounter
-                ++;
+            ListSearchInstanceCounter++;
             if (!dataPrefetched)
             {
                 if (!filterSubmitted || !isFilterProvider) //filter submitted wait for it

@@ -637,8 +637,7 @@ namespace AEListSearchWebpart
                 }
                 string[] values = { myFilterValue };
                 debugLog += "<br>Filter Provider Value=" + myFilterValue;
-                System.Collections.ObjectModel.ReadOnlyCollection<string> parms = new System.Collections.ObjectModel.ReadOnlyCollection<string>(values);
-                return parms;
+                return new System.Collections.ObjectModel.ReadOnlyCollection<string>(values);
             }
         }
 
@@ -659,20 +658,14 @@ namespace AEListSearchWebpart
         // write a message to the log file when logging is enabled
         private void LogEvent(string message)
         {
-            SPSecurity.CodeToRunElevated codeToRunElevated = null;
             if (logging)
             {
-                if (codeToRunElevated == null)
+                SPSecurity.RunWithElevatedPrivileges(delegate
                 {
-                    codeToRunElevated = delegate
-                    {
-                        StreamWriter logFile = new StreamWriter(layoutsPath + @"\aelog.txt", true);
-                        logFile.WriteLine(DateTime.Now.ToLongTimeString() + "|" + wpInstance + ":" + message);
-                        logFile.Close();
-                        return;
-                    };
-                }
-                SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
+                    StreamWriter logFile = new StreamWriter(layoutsPath + @"\aelog.txt", true);
+                    logFile.WriteLine(DateTime.Now.ToLongTimeString() + "|" + wpInstance + ":" + message);
+                    logFile.Close();
+                });
             }
         }
 

@@ -195,7 +195,7 @@ namespace AEListSearchWebpart
           }
 
           if (addNewItemCaption.StartsWith("@"))
-            addNewItemCaption = SPUtility.GetLocalizedString("$Resources:" + addNewItemCaption.Substring(1), "AELS", (uint)lcid);
+            addNewItemCaption = SPUtility.GetLocalizedString("$Resources:" + addNewItemCaption.Substring(1), "AELS", lcid);
 
           string strLnkIcon = "<img src='/_layouts/images/NEWITEM.GIF' border=0 alt='new item..' title='new item..' style='vertical-align:bottom' /> " + addNewItemCaption + "</a>&nbsp;";
 
@@ -1045,11 +1045,8 @@ namespace AEListSearchWebpart
           writer.Write("<div style='clear:both;margin-top:8px;border-top:1px solid #ddd'>");
           string ta = "<textarea id=squotAELStexsquot rows=40 cols=110 style=squotfont:12px Consolas;background:#f0f0f0;border:nonesquot>";
           if (editDialog) ta = "<textarea id=squotAELStexsquot rows=20 cols=95 style=squotfont:12px Consolas;background:#f0f0f0;border:nonesquot>";
-          string aeJSValue = "";
-          string openJS = "";
-
-          aeJSValue = ta + template.Replace("'", "squot").Replace("\"", "&quot;") + "</textarea>";
-          openJS = "onclick=\"javascript:openAEEditTemplateDialog" + wpInstance + "('" + aeJSValue + "','Edit Template','Template');\" href='#'>";
+          string aeJSValue = ta + template.Replace("'", "squot").Replace("\"", "&quot;") + "</textarea>";
+          string openJS = "onclick=\"javascript:openAEEditTemplateDialog" + wpInstance + "('" + aeJSValue + "','Edit Template','Template');\" href='#'>";
           writer.Write("<a class=AELSEditButton " + openJS + "<img src='/_layouts/images/wpedit.gif' border=0 title='Edit Template..'> Edit Template..</a>");
           writer.Write("</div>");
           cssStyle = ".AELSsave:hover {background:#e6f2fa} " + cssStyle;
