@@ -1124,9 +1124,9 @@ namespace AEListSearchWebpart
       {
         bool small = banner.EndsWith("/small");
         int height = 100;
-        int lblSize = FilterNumber;
-        int lblBottom = FilterNumber;
-        int lblLeft = FilterNumber;
+        int lblSize = 20;
+        int lblBottom = 20;
+        int lblLeft = 20;
         string mrg = "";
         if (!string.IsNullOrEmpty(background))
         {
@@ -1138,7 +1138,7 @@ namespace AEListSearchWebpart
         {
           banner = banner.Replace("/small", "");
           height = 40;
-          lblSize = FilterNumber;
+          lblSize = 20;
           lblBottom = 10;
         }
         string style = "background:" + banner;
