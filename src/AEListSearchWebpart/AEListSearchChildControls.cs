@@ -84,7 +84,7 @@ namespace AEListSearchWebpart
                 SPVersion = SPFarm.Local.BuildVersion.Major;
                 SPBuild = SPFarm.Local.BuildVersion.Build;
                 SPModern = (SPVersion >= 16) && (SPBuild > 10000);
-                debugLog = debugLog + "<li>Version=2.3.38";
+                debugLog = debugLog + "<li>Version=" + version;
                 currentLCID = CultureInfo.CurrentUICulture.LCID;
                 debugLog = debugLog + "<li>Postback=" + this.Page.IsPostBack;
                 debugLog = debugLog + "<li>Current Locale=" + currentLCID + "|" + CultureInfo.CurrentUICulture.Name;
