@@ -1867,8 +1867,8 @@ namespace AEListSearchWebpart
                         headers[j] = columns[j].Substring(0, equalPos);
                         if (headers[j].Contains(":"))
                         {
-                            int fivaluePos2 = headers[j].IndexOf(":");
-                            headers[j] = headers[j].Substring(fivaluePos2 + 1);
+                            int colonPos = headers[j].IndexOf(":");
+                            headers[j] = headers[j].Substring(colonPos + 1);
                         }
                         columns[j] = columns[j].Substring(0, equalPos);
                         if (!fstylesProvided)
@@ -1878,9 +1878,9 @@ namespace AEListSearchWebpart
                     }
                     if (columns[j].Contains("|"))
                     {
-                        int fivaluePos2 = columns[j].IndexOf("|");
-                        headers[j] = columns[j].Substring(fivaluePos2 + 1);
-                        columns[j] = columns[j].Substring(0, fivaluePos2);
+                        int pipePos = columns[j].IndexOf("|");
+                        headers[j] = columns[j].Substring(pipePos + 1);
+                        columns[j] = columns[j].Substring(0, pipePos);
                     }
                     if (localize)
                     {
