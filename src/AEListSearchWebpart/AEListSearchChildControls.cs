@@ -2503,11 +2503,11 @@ namespace AEListSearchWebpart
                                     comboEmptyValue[j] =  " "+ eachFilter.Substring(emptyPos+7);
                                     eachFilter = eachFilter.Substring(0, emptyPos);
                                 }
-                                string filterColumn = "";
+                                string filterWidth = "";
                                 if (eachFilter.Contains(":") && !eachFilter.Contains("[PageFieldValue:") && !eachFilter.StartsWith("^"))
                                 {
                                     int columnwidthPos = eachFilter.IndexOf(":");
-                                    filterColumn = eachFilter.Substring(columnwidthPos + 1);
+                                    filterWidth = eachFilter.Substring(columnwidthPos + 1);
                                     eachFilter = eachFilter.Substring(0, columnwidthPos);
                                 }
                                 sCompar[j] = "";
@@ -2775,9 +2775,9 @@ namespace AEListSearchWebpart
                                     combo[j].ID = webPartID + "combo" + j;
                                     combo[j].AutoPostBack = ((sFilter.Length == 1) && (postbackCombo)) || !showFilterButton || hasCascadedCombos;
                                     comboIsJoin[j] = eachFilter.StartsWith("^");
-                                    if ((!comboIsJoin[j]) && (filterColumn != ""))
+                                    if ((!comboIsJoin[j]) && (filterWidth != ""))
                                     {
-                                        combo[j].Width = Int32.Parse(filterColumn);
+                                        combo[j].Width = Int32.Parse(filterWidth);
                                     }
                                     if (comboIsJoin[j] && hasCascadedCombos)
                                     {
@@ -3060,9 +3060,9 @@ namespace AEListSearchWebpart
                                         }
                                         tbox[j].Columns = 16;
                                         tbox[j].ToolTip = tooltip;
-                                        if (filterColumn != "")
+                                        if (filterWidth != "")
                                         {
-                                            tbox[j].Width = Int32.Parse(filterColumn);
+                                            tbox[j].Width = Int32.Parse(filterWidth);
                                         }
                                         if (!string.IsNullOrEmpty(parameter))
                                         {
