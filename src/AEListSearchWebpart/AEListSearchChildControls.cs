@@ -2224,13 +2224,13 @@ namespace AEListSearchWebpart
                         initialFocus = true;
                         searchFilter = searchFilter.Substring(0, searchFilter.Length - 6);
                     }
-                    int columnFilter = 0;
+                    int filterColumnCount = 0;
                     int spos = searchFilter.IndexOf("/columns=");
                     if (spos > 0)
                     {
                         string colsFilter = searchFilter.Substring(spos + 9);
                         searchFilter = searchFilter.Substring(0, spos);
-                        if (Int32.TryParse(colsFilter, out columnFilter) == false)
+                        if (Int32.TryParse(colsFilter, out filterColumnCount) == false)
                         {
                             errorMessages = errorMessages + "<br>Filter Column Error: " + colsFilter;
                         }
@@ -2241,7 +2241,7 @@ namespace AEListSearchWebpart
                         boxBackgroundColor = wpBGColor;
                     }
                     string boxStyle = "background-color:" + boxBackgroundColor + ";width:100%;margin-top:5px;margin-bottom:4px;box-sizing:border-box";
-                    if (_SearchFilterVertical || (columnFilter > 0))
+                    if (_SearchFilterVertical || (filterColumnCount > 0))
                     {
                         boxStyle = "padding:3px; margin-top:5px";
                     }
@@ -2262,7 +2262,7 @@ namespace AEListSearchWebpart
                         searchFilter = searchFilter.Substring(1);
                     }
                     bool combosExist = (searchFilter.StartsWith("#") || searchFilter.Contains(";#") || searchFilter.StartsWith("*") || searchFilter.Contains(";*") || searchFilter.Contains(";¬*"));
-                    if (_SearchFilterVertical || (columnFilter > 0))
+                    if (_SearchFilterVertical || (filterColumnCount > 0))
                         this.Controls.Add(new LiteralControl("<table class=AELSsearchbox border=0 style='" + boxStyle + "'>"));
                     else if (combosExist)
                         this.Controls.Add(new LiteralControl("<table class=AELSsearchbox border=0 style='" + boxStyle + "'>"));
@@ -2349,9 +2349,9 @@ namespace AEListSearchWebpart
                                 }
                                 if (_SearchFilterVertical && !searchSkipColumn)
                                     this.Controls.Add(new LiteralControl("<tr><td>"));
-                                else if (columnFilter > 0)
+                                else if (filterColumnCount > 0)
                                 {
-                                    if ((j % columnFilter) == 0)
+                                    if ((j % filterColumnCount) == 0)
                                     {
                                         this.Controls.Add(new LiteralControl("<tr>"));
                                     }
@@ -2406,7 +2406,7 @@ namespace AEListSearchWebpart
                                 }
                                 else if (j > 0 || hasViewCombo)
                                 {
-                                    if (!_SearchFilterVertical && columnFilter == 0 && !searchFilterVertical)
+                                    if (!_SearchFilterVertical && filterColumnCount == 0 && !searchFilterVertical)
                                     {
                                         searchLabel.Text = "&nbsp;&nbsp;";
                                     }
@@ -2749,7 +2749,7 @@ namespace AEListSearchWebpart
                                 }
                                 searchLabel.CssClass = "AELSsearchboxlabel";
                                 searchLabel.ToolTip = tooltip;
-                                if (columnFilter > 0)
+                                if (filterColumnCount > 0)
                                 {
                                     searchLabel.Attributes.Add("style", "margin-left:9px");
                                 }
@@ -2762,7 +2762,7 @@ namespace AEListSearchWebpart
                                 {
                                     idField = " id='AELSauto'";
                                 }
-                                if (_SearchFilterVertical || (columnFilter > 0) || combosExist)
+                                if (_SearchFilterVertical || (filterColumnCount > 0) || combosExist)
                                 {
                                     this.Controls.Add(new LiteralControl("</td><td"+ idField + ">"));
                                 }
@@ -3107,10 +3107,10 @@ namespace AEListSearchWebpart
 
                                 if (_SearchFilterVertical && !hasTwoColumns)
                                     this.Controls.Add(new LiteralControl("</td></tr>"));
-                                else if (columnFilter > 0)
+                                else if (filterColumnCount > 0)
                                 {
                                     this.Controls.Add(new LiteralControl("</td>"));
-                                    if (((j + 1) % columnFilter) == 0)
+                                    if (((j + 1) % filterColumnCount) == 0)
                                     {
                                         this.Controls.Add(new LiteralControl("</tr>"));
                                     }
@@ -3128,9 +3128,9 @@ namespace AEListSearchWebpart
                             }
                         }
                         try {
-                            if ((columnFilter > 0) && (sFilter.Length % columnFilter != 0))
+                            if ((filterColumnCount > 0) && (sFilter.Length % filterColumnCount != 0))
                             {    // Fill cells of non empty rows
-                                for (int cell = sFilter.Length % columnFilter; cell < columnFilter; cell++)
+                                for (int cell = sFilter.Length % filterColumnCount; cell < filterColumnCount; cell++)
                                 {
                                     this.Controls.Add(new LiteralControl("<td>&nbsp;</td><td>&nbsp;</td>"));
                                 }
@@ -3146,9 +3146,9 @@ namespace AEListSearchWebpart
                                         {
                                             this.Controls.Add(new LiteralControl("<tr><td class=AELSsearchbuttons colspan=" + sfLabelCol + " align=right style='padding:7px 0 10px 0'>"));
                                         }
-                                        else if (columnFilter > 0)
+                                        else if (filterColumnCount > 0)
                                         {
-                                            this.Controls.Add(new LiteralControl("<tr><td class=AELSsearchbuttons colspan=" + (columnFilter * 2) + " align=right>"));
+                                            this.Controls.Add(new LiteralControl("<tr><td class=AELSsearchbuttons colspan=" + (filterColumnCount * 2) + " align=right>"));
                                         }
                                         else if (boxFilters)
                                         {
@@ -3225,14 +3225,14 @@ namespace AEListSearchWebpart
                                             this.Controls.Add(new LiteralControl("&nbsp;<input class='" + HttpUtility.HtmlAttributeEncode(refreshButtonClass) + "' type='button' onclick='refreshAELSpage()' value='" + HttpUtility.HtmlAttributeEncode(refreshButton) + "' />"));
 
                                         }
-                                        if (_SearchFilterVertical || (columnFilter > 0))
+                                        if (_SearchFilterVertical || (filterColumnCount > 0))
                                         {
                                             this.Controls.Add(new LiteralControl("</td></tr>"));
                                         }
                                     }
                                 }
                             }
-                            if (_SearchFilterVertical || (columnFilter > 0))
+                            if (_SearchFilterVertical || (filterColumnCount > 0))
                                 this.Controls.Add(new LiteralControl("</table>"));
                             else if (combosExist)
                                 this.Controls.Add(new LiteralControl("</tr></table>"));
