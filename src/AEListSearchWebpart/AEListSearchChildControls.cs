@@ -1787,8 +1787,8 @@ namespace AEListSearchWebpart
                     columns[j] = columns[j].Replace("~", ":");
                     if (headers[j].Contains("~"))
                     {
-                        int suffixPos = headers[j].IndexOf("~");
-                        headers[j] = headers[j].Substring(suffixPos + 1);
+                        int tildePos = headers[j].IndexOf("~");
+                        headers[j] = headers[j].Substring(tildePos + 1);
                     }
                     if (columns[j].StartsWith("!"))
                     {
