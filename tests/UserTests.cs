@@ -78,6 +78,11 @@ namespace AEListSearch.Tests
             Page page = host.Get("/default.aspx?options=mail=Email|mailbutton=A;B|mailsubject=S1;S2");
             Assert.Contains(";kevin.king@example.com?subject=S1'", page.Html);
             Assert.Contains(";kevin.king@example.com?subject=S2'", page.Html);
+            string data = Path.Combine(Path.GetTempPath(), "aels-mail.xml");
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "site.xml"))
+                .Replace("alice.archer@example.com", "alice.archer@customer.example"));
+            using (SiteHost own = new SiteHost(data))
+                Assert.Contains("mailto:alice.archer@customer.example;", own.Get("/default.aspx?options=mail=Email|mailbutton=Ask/form;Mail").Html);
         }
 
         [Fact]

@@ -126,6 +126,7 @@ namespace AEListSearchWebpart
 				if (zeroDatesOnly==true)
 				{
 				  this.ViewState[dateControls[n].ID]="empty";
+				  dateFilterChanged=true;
 				}
 			  }
 			}

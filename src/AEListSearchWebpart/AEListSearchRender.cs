@@ -605,14 +605,14 @@ namespace AEListSearchWebpart
                 }
 
                 if (trace) debugLog += "<li>Recipients=" + recipients.Length;
-                recipients = recipients.Replace("@customer.example", "$");
-                if (trace) debugLog += "|" + recipients.Length;
+                string formRecipients = recipients.Replace("@customer.example", "$");
+                if (trace) debugLog += "|" + formRecipients.Length;
 
                 string formURL = myWeb.Url + layouts +
                                  "AEFormWebpart/AEForm.aspx?AEFormDialog=" + flist + ".txt";
                 if (mailButtonBcc)
                 {
-                  formURL += "&bcc=" + recipients;
+                  formURL += "&bcc=" + formRecipients;
                 }
 
                 foreach (string qs in HttpContext.Current.Request.QueryString)
@@ -839,7 +839,7 @@ namespace AEListSearchWebpart
         if (hasViewTabs && !string.IsNullOrEmpty(selViewName))
         {
           cssStyle += " #AELStab" + this.ID + "_" + selViewName.Replace(" ", "").Replace(".", "").Replace(":", "_") + " {" + activeTab + "} ";
-          if (!string.IsNullOrEmpty(activeTabText)) cssStyle += "#AELStab" + this.ID + "_" + selViewName.Replace(" ", "") + " A {" + activeTabText + "}";
+          if (!string.IsNullOrEmpty(activeTabText)) cssStyle += "#AELStab" + this.ID + "_" + selViewName.Replace(" ", "").Replace(".", "").Replace(":", "_") + " A {" + activeTabText + "}";
         }
 
         // newsletter

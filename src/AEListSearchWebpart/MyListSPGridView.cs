@@ -49,7 +49,7 @@ namespace AEListSearchWebpart {
                         string sReturn = "";
                         for (int k = 0; k < (sData.Length); k++) {
                             i = (sData[k].IndexOf("|"));
-                            if ((sData[k].Length - i == 37)) {
+                            if ((i >= 0) && (sData[k].Length - i == 37)) {
                                 if (!string.IsNullOrEmpty(sReturn))
                                     sReturn += ";";
                                 sReturn += sData[k].Substring(0, i);
