@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -81,9 +80,7 @@ namespace AEListSearch.Tests
         [Fact]
         public void DateRangeDropdownShowsTheRowsOfTheRange()
         {
-            string data = Path.Combine(Path.GetTempPath(), "aels-range.xml");
-            File.WriteAllText(data, File.ReadAllText(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "site.xml"))
-                .Replace("HireDate=\"2025-01-06\"", "HireDate=\"" + DateTime.Today.ToString("yyyy-MM-dd") + "\""));
+            string data = SiteHost.SiteData("aels-range.xml", "HireDate=\"2025-01-06\"", "HireDate=\"" + DateTime.Today.ToString("yyyy-MM-dd") + "\"");
             using (SiteHost own = new SiteHost(data))
             {
                 Page page = own.Get(Url("%Hire Date=All|{currentmonth}|{currentday};Title"));

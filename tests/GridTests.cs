@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -42,9 +41,7 @@ namespace AEListSearch.Tests
             Assert.Equal(5, headers.Count);
             Assert.Contains("Department : Engineering", headers[1].Groups[1].Value);
             Assert.Equal("Bob Baker", SearchTests.Names(page)[1]);
-            string data = Path.Combine(Path.GetTempPath(), "aels-pipe.xml");
-            File.WriteAllText(data, File.ReadAllText(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "site.xml"))
-                .Replace("Status=\"Intern\"", "Status=\"Intern|x;abcdefghijklmnopqrstuvwxyz0123456789\""));
+            string data = SiteHost.SiteData("aels-pipe.xml", "Status=\"Intern\"", "Status=\"Intern|x;abcdefghijklmnopqrstuvwxyz0123456789\"");
             using (SiteHost own = new SiteHost(data))
                 Assert.Contains("Status : Intern|x;abcdefghijklmnopqrstuvwxyz0123456789", own.Get("/default.aspx?pagesize=0&groupby=Status").Html);
         }
@@ -134,9 +131,7 @@ namespace AEListSearch.Tests
             Assert.Equal(9, tab.Rows().Count);
             Page spfx = host.Get("/tabs.aspx?ifr=7&view=Active Staff;Bob's View|tabs");
             Assert.Contains("'AELSTab_Bob\\u0027s View');javascript:return false;\">Bob&#39;s View</td>", spfx.Html);
-            string data = Path.Combine(Path.GetTempPath(), "aels-views.xml");
-            File.WriteAllText(data, File.ReadAllText(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "site.xml"))
-                .Replace("view title=\"Active Staff\"", "view title=\"Active Staff v.2\""));
+            string data = SiteHost.SiteData("aels-views.xml", "view title=\"Active Staff\"", "view title=\"Active Staff v.2\"");
             using (SiteHost own = new SiteHost(data))
                 Assert.Contains("#AELStabg_tabs_ActiveStaffv2 A {color:red}", own.Get("/tabs.aspx?ifr=7&view=All Items;Active Staff v.2|tabs&tabview=Active Staff v.2&options=activetabtext=color:red").Html);
         }

@@ -32,6 +32,14 @@ namespace AEListSearch.Tests
             Url = line.Trim().TrimEnd('/');
         }
 
+        // Writes a copy of the example site's data with one text replaced, for a host of its own.
+        public static string SiteData(string name, string oldText, string newText)
+        {
+            string data = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(Root, "stubs", "site", "App_Data", "site.xml")).Replace(oldText, newText));
+            return data;
+        }
+
         static string FindRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;

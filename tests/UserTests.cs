@@ -78,9 +78,7 @@ namespace AEListSearch.Tests
             Page page = host.Get("/default.aspx?options=mail=Email|mailbutton=A;B|mailsubject=S1;S2");
             Assert.Contains(";kevin.king@example.com?subject=S1'", page.Html);
             Assert.Contains(";kevin.king@example.com?subject=S2'", page.Html);
-            string data = Path.Combine(Path.GetTempPath(), "aels-mail.xml");
-            File.WriteAllText(data, File.ReadAllText(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "site.xml"))
-                .Replace("alice.archer@example.com", "alice.archer@customer.example"));
+            string data = SiteHost.SiteData("aels-mail.xml", "alice.archer@example.com", "alice.archer@customer.example");
             using (SiteHost own = new SiteHost(data))
                 Assert.Contains("mailto:alice.archer@customer.example;", own.Get("/default.aspx?options=mail=Email|mailbutton=Ask/form;Mail").Html);
         }
@@ -110,9 +108,7 @@ namespace AEListSearch.Tests
         [Fact]
         public void ApplySecurityShowsNothingWithoutReadPermission()
         {
-            string data = Path.Combine(Path.GetTempPath(), "aels-noread.xml");
-            File.WriteAllText(data, File.ReadAllText(Path.Combine(SiteHost.Root, "stubs", "site", "App_Data", "site.xml"))
-                .Replace("<permission user=\"4\" permissions=\"ViewListItems\"/>", "<permission user=\"4\" permissions=\"Open\"/>"));
+            string data = SiteHost.SiteData("aels-noread.xml", "<permission user=\"4\" permissions=\"ViewListItems\"/>", "<permission user=\"4\" permissions=\"Open\"/>");
             using (SiteHost reader = new SiteHost(data, "4"))
             {
                 Page page = reader.Get("/default.aspx");
